@@ -71,3 +71,20 @@ public sealed class AssetLod
 	[JsonPropertyName("file")]
 	public string File { get; set; } = "";
 }
+
+/// <summary>A tool's <c>tool_manifest.json</c>: its id, and how to launch its exported build.</summary>
+public sealed class ToolManifest
+{
+	[JsonPropertyName("id")]
+	public string Id { get; set; } = "";
+
+	[JsonPropertyName("launch")]
+	public ToolLaunch? Launch { get; set; }
+}
+
+/// <summary>The manifest's <c>launch</c> block; the executable is relative to the tool's folder.</summary>
+public sealed class ToolLaunch
+{
+	[JsonPropertyName("exportedExecutable")]
+	public string? ExportedExecutable { get; set; }
+}

@@ -34,7 +34,7 @@ public static class ToolManifestReader
             }
 
             // A manifest only counts as loaded once it parses to non-null and has a non-blank id.
-            return LoadResult<ToolManifest>.Success(manifest, null);
+            return LoadResult<ToolManifest>.Success(manifest);
         }
         catch (Exception ex)
         {

@@ -55,7 +55,7 @@ public static partial class AshTheme
 
     /// <summary>Adds the scoped Label type variations the screens use: section heads and
     /// eyebrows, field labels, readouts and headings.</summary>
-    public static void HeadingAndLabelVariations(Theme t)
+    public static void HeadingAndLabelVariations(Godot.Theme t)
     {
         // These are looked up once per call and shared across variations, so each variation that
         // uses the same face gets the same instance.

@@ -34,7 +34,7 @@ namespace RenriMex.Shared.UI;
 //    string the host stores wherever it likes (project.json / user pref);
 //    LoadLayout() restores visibility + expansion. The dock stays
 //    persistence-agnostic.
-public sealed class AshDock : PanelContainer
+public sealed partial class AshDock : PanelContainer
 {
     /// <summary>
     /// Tools are kept in registration order; the panels menu uses each tool's index in this list as
@@ -389,7 +389,7 @@ public sealed class AshDockTool
 // over a scrollable content body. The header carries a per-column pop-out
 // button that raises PopOutRequested; AshDock.TearOff is the per-column
 // tear-off entry point.
-public sealed class AshDockColumn : PanelContainer
+public sealed partial class AshDockColumn : PanelContainer
 {
     private const int CollapsedW = 32;
 

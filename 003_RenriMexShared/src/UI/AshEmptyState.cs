@@ -16,7 +16,7 @@ public static class AshEmptyState
                                string? secondaryText = null, System.Action? onSecondary = null,
                                string actionIcon = "add")
     {
-        var anchor = new CenterContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill };
+        var anchor = new CenterContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         var stack = new VBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
         stack.AddThemeConstantOverride("separation", 10);
         anchor.AddChild(stack);
