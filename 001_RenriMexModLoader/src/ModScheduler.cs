@@ -1,12 +1,11 @@
 using System.Collections.Generic;
-using RenriMex.ModLoader.Bus;
 
 namespace RenriMex.ModLoader;
 
 /// <summary>
 /// The loader's own scheduler for mod work on the sim loop.
 ///
-/// The loader subscribes to <see cref="Bus.Bus.GameTick"/>. Each tick it runs
+/// The loader subscribes to <see cref="Bus.GameTick"/>. Each tick it runs
 /// its own clock and fires whatever has fallen due, by (mod, interval) not per
 /// object, with the due instant staggered across a stable hash of the mod id so
 /// co-installed mods do not do their work in the same frame.
@@ -47,8 +46,8 @@ public static class ModScheduler
     {
         // Unsubscribe first: re-calling must not stack duplicate OnTick
         // subscriptions, or every mod's due work would fire twice.
-        Bus.Bus.GameTick.Unsubscribe(OnTick);
-        Bus.Bus.GameTick.Subscribe(SystemId, OnTick);
+        Bus.GameTick.Unsubscribe(OnTick);
+        Bus.GameTick.Subscribe(SystemId, OnTick);
         if (!_wired)
         {
             _wired = true;

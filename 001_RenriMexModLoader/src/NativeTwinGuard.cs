@@ -118,7 +118,7 @@ namespace RenriMex.ModLoader
                     NativeDir = dir,
                     NativeKey = key,
                     // Tie goes to the loader copy.
-                    LoaderWins = ModDependencies.Compare(loaderCopy.Version ?? "0", nativeVer ?? "0") >= 0,
+                    LoaderWins = BranoLia.AppVersion.Compare(loaderCopy.Version ?? "0", nativeVer ?? "0") >= 0,
                 });
             }
 
