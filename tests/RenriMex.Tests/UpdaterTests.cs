@@ -53,6 +53,10 @@ public class UpdaterTests
             Assert.Equal("1.2.0", r.Version);
             Assert.True(r.HasUpdate);
         }
-        finally { VelopackApp.Build().SetLocator(VelopackLocator.CreateDefaultForPlatform()).Run(); }
+        finally
+        {
+            VelopackApp.Build().SetLocator(VelopackLocator.CreateDefaultForPlatform()).Run();
+            Directory.Delete(feed, true);
+        }
     }
 }

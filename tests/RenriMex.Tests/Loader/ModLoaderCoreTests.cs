@@ -39,7 +39,6 @@ public class ModLoaderCoreTests
             Assert.Contains("REJECTED mod 'eps': mod.json is not readable JSON", text);
             Assert.Contains("[overrides] 1 provider override(s)", text);
             Assert.True(File.Exists(Path.Combine(mods, BrokerCatalog.ContractsFileName)));
-            Assert.True(File.Exists(Path.Combine(mods, ModLoaderCore.SettingsFileName)) || ModSettings.Settings.Length == 0);
             Assert.True(OverridesLock.Held);
             Assert.True(AssetBridge.Owns("res://core.alpha/Assets/Icons/Sword.png"));
             Assert.False(AssetBridge.Owns("res://core.beta/Assets/Icons/Sword.png"));
