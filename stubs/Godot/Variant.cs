@@ -69,6 +69,8 @@ namespace Godot
             _ => _obj.ToString(),
         };
         public Collections.Array AsGodotArray() => _obj as Collections.Array;
+        public Vector3[] AsVector3Array() => _obj as Vector3[] ?? Array.Empty<Vector3>();
+        public float[] AsFloat32Array() => _obj as float[] ?? Array.Empty<float>();
         public Collections.Dictionary AsGodotDictionary() => _obj as Collections.Dictionary;
         public GodotObject AsGodotObject() => _obj as GodotObject;
 
@@ -86,6 +88,9 @@ namespace Godot
         public static implicit operator Variant(StringName from) => From(from);
         public static implicit operator Variant(byte[] from) => From(from);
         public static implicit operator Variant(string[] from) => From(from);
+        public static implicit operator Variant(float[] from) => From(from);
+        public static implicit operator Variant(int[] from) => From(from);
+        public static implicit operator Variant(Vector3[] from) => From(from);
         public static implicit operator Variant(Collections.Array from) => From(from);
         public static implicit operator Variant(Collections.Dictionary from) => From(from);
         public static explicit operator string(Variant from) => from.AsString();

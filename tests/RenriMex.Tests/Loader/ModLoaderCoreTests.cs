@@ -4,6 +4,8 @@ using Xunit;
 
 namespace RenriMex.Tests.Loader;
 
+using AssetBridge = RenriMex.ModLoader.AssetBridge;
+
 public class ModLoaderCoreTests
 {
     [Fact]
