@@ -9,7 +9,7 @@ namespace RenriMex.ModLoader;
 /// <summary>
 /// The loader's side of the asset bridge (AshAssetBridge.dll): the resource paths of enabled mods
 /// (<c>res://&lt;modId&gt;/&lt;path&gt;</c>, as the exporter writes references) are owned here and mapped to the mod's
-/// files, and the bridge is installed with those delegates when its DLL sits beside the loader.
+/// files under its <c>Assets/</c> folder, and the bridge is installed with those delegates when its DLL sits beside the loader.
 /// </summary>
 public static class AssetBridge
 {
@@ -56,7 +56,7 @@ public static class AssetBridge
     {
         if (!Split(resPath, out var dir, out var rel)) return null;
         string ext = Path.GetExtension(rel);
-        string stem = Path.Combine(dir, rel.Substring(0, rel.Length - ext.Length));
+        string stem = Path.Combine(dir, "Assets", rel.Substring(0, rel.Length - ext.Length));
         if (!Served.TryGetValue(ext, out var from)) from = new[] { ext };
         return from.Select(e => stem + e).FirstOrDefault(File.Exists);
     }

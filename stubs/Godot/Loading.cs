@@ -40,7 +40,7 @@ namespace Godot
         public static bool Exists(string path, string typeHint = "")
         {
             var l = LoaderFor(path, typeHint);
-            return l != null ? l._Exists(path) : File.Exists(ProjectSettings.GlobalizePath(path));
+            return l != null ? l._Exists(path) : File.Exists(ProjectSettings.FindResFile(path));
         }
 
         public static Resource Load(string path, string typeHint = "", CacheMode cacheMode = CacheMode.Reuse)
@@ -62,7 +62,7 @@ namespace Godot
         /// <summary>What the engine reads itself: images (as textures of their size), audio, and glTF scenes.</summary>
         static Resource LoadBuiltIn(string path)
         {
-            string full = ProjectSettings.GlobalizePath(path);
+            string full = ProjectSettings.FindResFile(path);
             if (!File.Exists(full)) return null;
             string ext = Path.GetExtension(full).ToLowerInvariant();
             switch (ext)
@@ -134,6 +134,11 @@ namespace Godot
         {
             if (node == null) return Error.InvalidParameter;
             state.SceneName = node.Name;
+            if (node.SourceState is { } source)
+            {
+                state.Doc = source.Doc; state.Bin = source.Bin; state.BaseDir = source.BaseDir; state.Json = source.Json;
+                return Error.Ok;
+            }
             state.Json = new Godot.Collections.Dictionary { { "asset", new Godot.Collections.Dictionary { { "version", "2.0" } } } };
             state.Root = node;
             return Error.Ok;
@@ -143,7 +148,7 @@ namespace Godot
         {
             if (state.Doc == null) return state.Root?.DuplicateTree();
             var r = state.Doc.RootElement;
-            var root = new Node3D { Name = state.SceneName };
+            var root = new Node3D { Name = state.SceneName, SourceState = state };
             var materials = new List<Material>();
             if (r.TryGetProperty("materials", out var mats))
                 foreach (var m in mats.EnumerateArray())

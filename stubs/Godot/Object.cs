@@ -79,6 +79,17 @@ namespace Godot
             return default;
         }
 
+        /// <summary>Calls a method by its engine name ("append_from_file" calls <c>AppendFromFile</c>); missing trailing arguments take their defaults.</summary>
+        public Variant Call(StringName method, params Variant[] args)
+        {
+            var m = GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
+                .FirstOrDefault(x => Norm(x.Name) == Norm(method) && x.GetParameters().Length >= args.Length)
+                ?? throw new MissingMethodException(GetClass(), method);
+            var ps = m.GetParameters();
+            var conv = ps.Select((p, i) => i < args.Length ? args[i].ConvertTo(p.ParameterType) : p.DefaultValue).ToArray();
+            return Variant.From(m.Invoke(this, conv));
+        }
+
         public virtual void Free() => Freed = true;
 
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
@@ -89,6 +100,16 @@ namespace Godot
     }
 
     public partial class RefCounted : GodotObject { }
+
+    /// <summary>The engine's class registry: engine class names ("GLTFDocument") map to this assembly's types.</summary>
+    public static partial class ClassDB
+    {
+        static Type Find(string name) => typeof(GodotObject).Assembly.GetTypes()
+            .FirstOrDefault(t => typeof(GodotObject).IsAssignableFrom(t) && !t.IsAbstract && string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        public static bool ClassExists(StringName @class) => Find(@class) != null;
+        public static Variant Instantiate(StringName @class) => Find(@class) is { } t ? Variant.From(Activator.CreateInstance(t)) : default;
+    }
 
     public partial class Resource : RefCounted
     {
@@ -273,6 +294,9 @@ namespace Godot
         }
 
         internal IReadOnlyList<Node> AllChildren => _children;
+
+        /// <summary>The glTF document a generated scene came from, so it can be written out again.</summary>
+        internal GltfState SourceState;
 
         /// <summary>A copy of this node and its subtree (what a PackedScene instantiates).</summary>
         internal Node DuplicateTree()

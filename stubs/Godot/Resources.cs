@@ -243,6 +243,26 @@ namespace Godot
 
         public bool IsCompressed() => Compressed(_format);
 
+        public enum CompressMode : long { S3TC = 0, Etc = 1, Etc2 = 2, Bptc = 3, Astc = 4 }
+        public enum CompressSource : long { Generic = 0, Srgb = 1, Normal = 2 }
+
+        /// <summary>Compresses to the mode's format: the data has that format's size; no texel work is done.</summary>
+        public Error Compress(CompressMode mode, CompressSource source = CompressSource.Generic, int astcFormat = 0)
+        {
+            if (IsEmpty()) return Error.InvalidData;
+            var f = mode switch { CompressMode.Bptc => Format.BptcRgba, CompressMode.S3TC => Format.Dxt5, _ => Format.BptcRgba };
+            Set(_width, _height, _mipmaps, f, new byte[DataSize(_width, _height, _mipmaps, f)]);
+            return Error.Ok;
+        }
+
+        public void ClearMipmaps()
+        {
+            if (!_mipmaps) return;
+            var data = new byte[DataSize(_width, _height, false, _format)];
+            Array.Copy(_data, data, data.Length);
+            Set(_width, _height, false, _format, data);
+        }
+
         public Error Decompress()
         {
             if (!Compressed(_format)) return Error.Ok;

@@ -97,6 +97,8 @@ namespace Godot
         public static explicit operator bool(Variant from) => from.AsBool();
         public static explicit operator int(Variant from) => from.AsInt32();
         public static explicit operator double(Variant from) => from.AsDouble();
+        public static explicit operator long(Variant from) => from.AsInt64();
+        public static explicit operator GodotObject(Variant from) => from.AsGodotObject();
 
         public bool Equals(Variant o) => Equals(_obj, o._obj);
         public override bool Equals(object obj) => obj is Variant v && Equals(v);

@@ -29,7 +29,8 @@ public sealed class ServedMod : IDisposable
 
     public string Write(string rel, string text) { var p = Path.Combine(Folder, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)!); File.WriteAllText(p, text); return p; }
     public string Write(string rel, byte[] data) { var p = Path.Combine(Folder, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)!); File.WriteAllBytes(p, data); return p; }
-    public string Res(string rel) => $"res://{Id}/{rel}";
+    /// <summary>The path the game asks for: the mod id, then the path under the mod's Assets folder.</summary>
+    public string Res(string rel) => $"res://{Id}/{rel["Assets/".Length..]}";
     public void Dispose() { }
 
     public static byte[] AshTex(int w, int h, bool mips)
@@ -198,7 +199,7 @@ public class AssetFormatTests
         Assert.Null(AshMat.ShaderOf(doc.RootElement, out var err));
         Assert.Contains("'Pbr'", err);
         Assert.Equal("alpha", AshMat.TransparencyOf(doc.RootElement, out _));
-        Assert.Equal("res://m/Assets/Rock.Steel.tres", AshMat.PartMaterialPath("res://m/Assets/Rock.glb", "Steel"));
+        Assert.Equal("res://m/Rock.Steel.tres", AshMat.PartMaterialPath("res://m/Rock.glb", "Steel"));
         Assert.Null(AshMat.PartMaterialPath("res://m/Assets/Rock.glb", "../x"));
     }
 

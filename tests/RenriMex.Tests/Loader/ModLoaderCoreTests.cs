@@ -42,8 +42,8 @@ public class ModLoaderCoreTests
             Assert.Contains("[overrides] 1 provider override(s)", text);
             Assert.True(File.Exists(Path.Combine(mods, BrokerCatalog.ContractsFileName)));
             Assert.True(OverridesLock.Held);
-            Assert.True(AssetBridge.Owns("res://core.alpha/Assets/Icons/Sword.png"));
-            Assert.False(AssetBridge.Owns("res://core.beta/Assets/Icons/Sword.png"));
+            Assert.True(AssetBridge.Owns("res://core.alpha/Icons/Sword.png"));
+            Assert.False(AssetBridge.Owns("res://core.beta/Icons/Sword.png"));
             Assert.False(AssetBridge.Owns("res://core.alpha/../beta/x.png"));
         }
         finally
@@ -81,11 +81,11 @@ public class ModLoaderCoreTests
         string icon = dir.Write("m/Assets/Icons/Sword.ashtex", "x");
         string glb = dir.Write("m/Assets/Models/Rock.glb", "x");
         AssetBridge.UseMods(new[] { new ModInfo { Id = "asset.mod", Dir = dir["m"] } });
-        Assert.Equal(icon, AssetBridge.Resolve("res://asset.mod/Assets/Icons/Sword.png"));
-        Assert.Equal(glb, AssetBridge.Resolve("res://asset.mod/Assets/Models/Rock.tscn"));
-        Assert.Equal(AssetBridge.SynthSentinel, AssetBridge.Resolve("res://asset.mod/Assets/Models/Rock.tres"));
-        Assert.Equal(AssetBridge.PlaceholderSentinel, AssetBridge.Resolve("res://asset.mod/Assets/Icons/Shield.png"));
-        Assert.False(AssetBridge.Exists("res://asset.mod/Assets/Icons/Shield.png"));
+        Assert.Equal(icon, AssetBridge.Resolve("res://asset.mod/Icons/Sword.png"));
+        Assert.Equal(glb, AssetBridge.Resolve("res://asset.mod/Models/Rock.tscn"));
+        Assert.Equal(AssetBridge.SynthSentinel, AssetBridge.Resolve("res://asset.mod/Models/Rock.tres"));
+        Assert.Equal(AssetBridge.PlaceholderSentinel, AssetBridge.Resolve("res://asset.mod/Icons/Shield.png"));
+        Assert.False(AssetBridge.Exists("res://asset.mod/Icons/Shield.png"));
         Assert.Null(AssetBridge.Resolve("res://UI/Items/PotatoIcon.png"));
     }
 }

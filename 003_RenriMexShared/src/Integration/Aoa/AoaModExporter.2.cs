@@ -1,7 +1,6 @@
 using System.Text;
 using RenriMex.Shared.Contracts;
 using RenriMex.Shared.Core;
-using static RenriMex.Shared.Integration.Aoa.Xml;
 
 namespace RenriMex.Shared.Integration.Aoa;
 

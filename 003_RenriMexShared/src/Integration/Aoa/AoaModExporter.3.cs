@@ -1,8 +1,8 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using RenriMex.Shared.Contracts.DefinitionBundle;
+using RenriMex.Shared.Contracts;
+using static RenriMex.Shared.Contracts.DefinitionBundle;
 using RenriMex.Shared.Integration;
-using RenriMex.Shared.Project;
 
 namespace RenriMex.Shared.Integration.Aoa;
 
@@ -167,7 +167,7 @@ public sealed partial class AoaModExporter : IModExporter
                 if (AoaWallShapes.All.TryGetValue(element, out var shape))
                 {
                     // The outline is appended as pre-formatted XML from the shape table.
-                    sb.Append($"        <WallShape>{shape.Shape}</WallShape>\n"); sb.Append(shape.Outline).Append('\n');
+                    sb.Append($"        <WallShape>{shape.thing}</WallShape>\n"); sb.Append(shape.xml).Append('\n');
                     if (element == "WallAttachmentDec") sb.Append("        <LightOpacity>0</LightOpacity>\n");
                     notes.Add($"building '{b.Name}' uses the game's own " + (element=="DoorDec"?"door":"window") + " outline, so the hole it cuts in a wall is that shape whatever mesh you gave it. A mesh built to different proportions will not line up with the opening.");
                 }

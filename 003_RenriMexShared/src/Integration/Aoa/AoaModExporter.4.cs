@@ -4,7 +4,8 @@ using System.Linq;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text;
-using RenriMex.Shared.Contracts.DefinitionBundle;
+using RenriMex.Shared.Contracts;
+using static RenriMex.Shared.Contracts.DefinitionBundle;
 
 namespace RenriMex.Shared.Integration.Aoa;
 

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using RenriMex.Shared.Contracts;
 using static RenriMex.Shared.Contracts.DefinitionBundle;
-using static RenriMex.Shared.Integration.Aoa.AoaModXml;
 
 namespace RenriMex.Shared.Integration.Aoa;
 
@@ -44,7 +43,8 @@ public sealed partial class AoaModExporter : IModExporter
                 // An unknown name is NOT dropped: a loot table can legitimately name a base-game item
                 // (Meat, Leather), which this mod does not ship. It is named so the author can tell a
                 // typo from that, and because an input that quietly vanishes is not a connection.
-                if (!ResolvesAsItem(e.Item, bundle))
+                var craftables = new CraftableScope { bundle = bundle };
+                if (!BundleDefinesCraftable(e.Item, ref craftables))
                     notes.Add($"loot table '{lt.Name}': '{e.Item}' is not an item, resource, weapon or " +
                               $"apparel this mod ships. If it is a base-game name that is fine; if it is a typo the entry silently never drops.");
                 sb.Append("                    <li>\n");
@@ -142,7 +142,8 @@ public sealed partial class AoaModExporter : IModExporter
             }
             // The key is written as the element's *name*: KnownItems and ResourceDef are serialized
             // as dictionary entries, so each item is an element named for its def.
-            if (!ResolvesAsItem(kv.Key, bundle))
+            var craftables = new CraftableScope { bundle = bundle };
+            if (!BundleDefinesCraftable(kv.Key, ref craftables))
                 notes.Add($"creature '{c.Name}': harvesting yields '{kv.Key}', which is not an item or " +
                           "resource this mod ships. If it is a base-game name (Meat, Leather) that is fine; " +
                           "if it is a typo the yield silently vanishes when the creature is butchered.");
@@ -182,7 +183,7 @@ public sealed partial class AoaModExporter : IModExporter
         {
             // Only the shipped file path is used from the renderer. Its other arguments are
             // placeholders, since the hairstyle dec writes nothing but MeshPath.
-            string? shipped = lane.Renderer(h.Model, "", DefaultMaterial, "MeshRendererProps").File;
+            string? shipped = lane.Renderer(h.Model, "", DefaultMaterial, "MeshRendererProps").mesh;
             if (string.IsNullOrEmpty(shipped))
             {
                 notes.Add($"hairstyle '{name}' was NOT emitted: its mesh '{h.Model}' could not be shipped. A " +

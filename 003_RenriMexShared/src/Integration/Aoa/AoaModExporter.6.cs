@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using RenriMex.Shared.Contracts;
-using RenriMex.Shared.Definitions.Aoa;
-using RenriMex.Shared.Storage;
 using static RenriMex.Shared.Contracts.DefinitionBundle;
 
 namespace RenriMex.Shared.Integration.Aoa;
@@ -140,25 +138,24 @@ public sealed partial class AoaModExporter : IModExporter
         if (nodes.Count == 0) { notes.Add($"behaviour tree '{name}' has no nodes and was not emitted — an agent running an " +
                       "empty tree decides nothing and stands still."); return; }
 
-        var body = new StringBuilder();
-        int written = 0;
+        var scope = new BehaviorTreeScope { notes = notes, name = name, bundle = bundle, body = new StringBuilder() };
         int i = 0;
         foreach (var n in nodes)
         {
             // The index in the path counts only nodes that passed the blank filter, so a blank
             // first entry makes the next node "[0]". Written into a separate buffer so nothing
             // reaches the output until at least one node is known to survive.
-            EmitBehaviorNode(n, "            ", $"{name}[{i++}]", name, body, bundle, notes, ref written);
+            EmitBehaviorNode(n, "            ", $"{name}[{i++}]", ref scope);
         }
 
         // written is counted by EmitBehaviorNode and can stay below nodes.Count when it rejects
         // nodes; only a total of zero stops the tree.
-        if (written == 0) { notes.Add($"behaviour tree '{name}' had {nodes.Count} node(s) and none of them " +
+        if (scope.written == 0) { notes.Add($"behaviour tree '{name}' had {nodes.Count} node(s) and none of them " +
                       "survived, so it was not emitted — a tree with an empty node list makes no decisions at all."); return; }
 
         // That no node is an Idle is noted rather than repaired, because a tree that never reaches the
         // Idle state is a real defect the mod should fix in its own file, where it can see it.
-        if (!nodes.Any(n => string.Equals(TypeOf(n.Node), "Idle", StringComparison.Ordinal)))
+        if (!nodes.Any(n => string.Equals(ResolveDecisionNode(n.Node), "Idle", StringComparison.Ordinal)))
             notes.Add($"behaviour tree '{name}' does not end in an Idle node. All four trees the game ships do — " +
                       "nodes are tried in priority order, so a tree where nothing matches leaves the agent with no " +
                       "decision at all.");
@@ -166,7 +163,7 @@ public sealed partial class AoaModExporter : IModExporter
         sb.Append($"    <BehaviorTreeDec decName=\"{Slug(name)}\">\n        <Nodes>\n");
         // The buffer is appended only after both the empty checks, so a rejected tree leaves no
         // partial dec behind.
-        sb.Append(body);
+        sb.Append(scope.body);
         sb.Append($"        </Nodes>\n    </BehaviorTreeDec>\n\n");
     }
 
@@ -222,7 +219,8 @@ public sealed partial class AoaModExporter : IModExporter
         if (string.IsNullOrWhiteSpace(r.Terrain))
         { notes.Add($"road surface '{name}' names no terrain and was not emitted — a road is paved WITH a terrain, " +
                       "and the field is a dec reference the game resolves at load."); return; }
-        CheckTerrainReference(r.Terrain, "roadway", name, bundle, notes);
+        var terrains = new RoadSurfaceScope { bundle = bundle, notes = notes, name = name };
+        CheckRoadTerrain(r.Terrain, "roadway", ref terrains);
 
         // Both are floored at one; median and sidewalk widths below are floored at zero instead,
         // since a road may have neither.
@@ -243,7 +241,7 @@ public sealed partial class AoaModExporter : IModExporter
         // named.
         if (!string.IsNullOrWhiteSpace(r.SidewalkType))
         {
-            CheckTerrainReference(r.SidewalkType, "sidewalk", name, bundle, notes);
+            CheckRoadTerrain(r.SidewalkType, "sidewalk", ref terrains);
             sb.Append($"        <SidewalkType>{Slug(r.SidewalkType)}</SidewalkType>\n");
         }
         else if (r.SidewalkWidth > 0)

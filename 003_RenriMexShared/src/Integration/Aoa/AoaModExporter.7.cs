@@ -109,8 +109,8 @@ namespace RenriMex.Shared.Integration.Aoa
 
             var pm = lane.Renderer(pl.Model, DefaultPlantMesh, DefaultMaterial, "PlantRendererProps");
             sb.Append("        <Renderer class=\"PlantRendererProps\">\n");
-            sb.Append($"            <MeshPath>{pm.Mesh}</MeshPath>\n");
-            sb.Append($"            <Material>{pm.Material}</Material>\n");
+            sb.Append($"            <MeshPath>{pm.mesh}</MeshPath>\n");
+            sb.Append($"            <Material>{pm.material}</Material>\n");
             sb.Append("            <HasLeaf>false</HasLeaf>\n");
             sb.Append("        </Renderer>\n");
             // DaysToGrow is written only when positive, so zero or a negative value leaves the
@@ -179,8 +179,8 @@ namespace RenriMex.Shared.Integration.Aoa
             sb.Append($"        <Icon>{lane.IconRef(a.Icon, "UI/Items/PotatoIcon")}</Icon>\n");
             var mp = lane.Renderer(a.WornModel, DefaultApparelMesh, DefaultMaterial, "ItemRendererProps");
             sb.Append("        <Renderer class=\"ItemRendererProps\">\n");
-            sb.Append($"            <MeshPath>{mp.Mesh}</MeshPath>\n");
-            sb.Append($"            <Material>{mp.Material}</Material>\n");
+            sb.Append($"            <MeshPath>{mp.mesh}</MeshPath>\n");
+            sb.Append($"            <Material>{mp.material}</Material>\n");
             sb.Append("        </Renderer>\n");
             sb.Append("        <BaseStats>\n");
             sb.Append("            <Mass>").Append(Num(a.Mass)).Append("</Mass>\n");
@@ -234,8 +234,8 @@ namespace RenriMex.Shared.Integration.Aoa
 
             sb.Append("        <Variants>\n            <li>\n");
             sb.Append($"                <Label>{Esc(a.Name.ToLowerInvariant())}</Label>\n");
-            sb.Append($"                <MeshPath>{mp.Mesh}</MeshPath>\n");
-            sb.Append($"                <MaterialPath>{mp.Material}</MaterialPath>\n");
+            sb.Append($"                <MeshPath>{mp.mesh}</MeshPath>\n");
+            sb.Append($"                <MaterialPath>{mp.material}</MaterialPath>\n");
             sb.Append("            </li>\n        </Variants>\n");
             sb.Append("    </ApparelDec>\n\n");
         }

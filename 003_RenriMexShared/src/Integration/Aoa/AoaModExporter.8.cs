@@ -546,10 +546,5 @@ namespace RenriMex.Shared.Integration.Aoa
             // dropped, partial, placeholders, lane report, audit report.
             File.WriteAllText(Path.Combine(outRoot, "UNMAPPED.txt"), sb.ToString());
         }
-
-        private sealed partial record CraftingIndex(
-            Dictionary<string, List<string>>              Craftables,
-            Dictionary<string, DefinitionBundle.RecipeDef> ByItem,
-            Dictionary<string, List<string>>              ForeignCraftables);
     }
 }

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using RenriMex.Shared.Contracts.DefinitionBundle;
+using RenriMex.Shared.Contracts;
+using static RenriMex.Shared.Contracts.DefinitionBundle;
 
 namespace RenriMex.Shared.Integration.Aoa;
 
@@ -12,6 +13,7 @@ public sealed partial class AoaModExporter
         AssetLane lane, DefinitionBundle bundle, List<string> notes)
     {
         var name = string.IsNullOrWhiteSpace(d.Name) ? $"Destination{idx}" : d.Name;
+        bool KnownParcel(string tag) => (bundle.ParcelTags ?? new()).Any(p => Slug(p.Name) == Slug(tag));
 
         // A destination with no parcels generates an empty site.
         var fixedParcels = (d.FixedParcels ?? new List<string>()).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
@@ -396,8 +398,8 @@ public sealed partial class AoaModExporter
                             $"({string.Join(", ", HumanNeeds)}) — dropped. A trait is rolled onto a colonist, and " +
                             "a need they do not carry throws when the trait is applied.");
         }
-        DecMap(sb, "StatMods", t.StatMods, "        ");
-        DecMap(sb, "NeedMods", needs, "        ");
+        AppendWeights(sb, "StatMods", t.StatMods);
+        AppendWeights(sb, "NeedMods", needs);
 
         // A value of 0 or less is left out, so the game's default applies.
         if (t.ExpGainSpeed > 0) sb.Append($"        <ExpGainSpeed>{Num(t.ExpGainSpeed)}</ExpGainSpeed>\n");
@@ -479,7 +481,8 @@ public sealed partial class AoaModExporter
         sb.Append($"    <MoodConditionDec decName=\"{Slug(c.Name)}\">\n");
         // RequiredTrait is written before the Worker and ConflictingTrait after it; this keeps the
         // element order of the dec.
-        Need(sb, "RequiredTrait", c.RequiredTrait, notes);
+        var scope = new MoodConditionScope { notes = notes, condition = c, sb = sb };
+        AppendTrait("RequiredTrait", c.RequiredTrait, ref scope);
 
         sb.Append($"        <Worker class=\"{workerClass}\">\n");
         switch (trigger)
@@ -490,11 +493,11 @@ public sealed partial class AoaModExporter
                 else sb.Append($"            <need>{Slug(c.Need)}</need>\n");
                 // Both thresholds go through Max for the need trigger; pain uses only
                 // aboveThreshold.
-                Max(sb, "belowThreshold", c.BelowThreshold, notes);
-                Max(sb, "aboveThreshold", c.AboveThreshold, notes);
+                AppendStatMap("belowThreshold", c.BelowThreshold, ref scope);
+                AppendStatMap("aboveThreshold", c.AboveThreshold, ref scope);
                 break;
             case "pain":
-                Max(sb, "aboveThreshold", c.AboveThreshold, notes);
+                AppendStatMap("aboveThreshold", c.AboveThreshold, ref scope);
                 break;
             case "appareltag" or "apparealtag":
                 sb.Append($"            <tag>{Esc(c.ApparelTag)}</tag>\n");
@@ -511,7 +514,7 @@ public sealed partial class AoaModExporter
         }
         sb.Append("        </Worker>\n");
 
-        Need(sb, "ConflictingTrait", c.ConflictingTrait, notes);
+        AppendTrait("ConflictingTrait", c.ConflictingTrait, ref scope);
         sb.Append("    </MoodConditionDec>\n\n");
     }
 

@@ -116,7 +116,7 @@ public sealed class AssetLane
         if (claim == ClaimResult.AlreadyShipped) return Reference(ashtexRel); // a second Dec sharing it
 
         string dst = Path.Combine(_assetsDir, ashtexRel);
-        string? decodeErr = AshTex.WriteFromFile(src, dst, allowMipmaps: true, flipRed: false);
+        string? decodeErr = AshTex.WriteFromFile(src, dst, mipmaps: true);
         if (decodeErr != null)
         {
             Warn($"icon '{rel}' could not be compressed ({decodeErr}) — using the base-game icon instead");
