@@ -154,6 +154,7 @@ namespace SharpGLTF.Scenes
             var view = model.UseBufferView(bytes, 0, null, 0, BufferMode.ARRAY_BUFFER);
             var accessor = model.CreateAccessor();
             accessor.SetVertexData(view, 0, data.Length, dimension, EncodingType.FLOAT, false);
+            accessor.UpdateBounds();
             return accessor;
         }
 
