@@ -654,7 +654,12 @@ namespace Godot
             return Error.Ok;
         }
 
-        public Node Instantiate(GenEditState editState = GenEditState.Disabled) => _packed?.DuplicateTree();
+        public Node Instantiate(GenEditState editState = GenEditState.Disabled)
+        {
+            var root = _packed?.DuplicateTree();
+            if (root != null && !string.IsNullOrEmpty(ResourcePath)) root.SceneFilePath = ResourcePath;
+            return root;
+        }
         public bool CanInstantiate() => _packed != null;
     }
 

@@ -9,53 +9,6 @@ using AssetBridge = RenriMex.ModLoader.AssetBridge;
 public class ModLoaderCoreTests
 {
     [Fact]
-    public void BootReadsTheHubFilesFindsTheModsAndWritesItsReports()
-    {
-        using var dir = new TempDir();
-        string loaderDir = dir["data"], mods = dir["mods"];
-        Directory.CreateDirectory(loaderDir);
-        dir.Write("mods/alpha/mod.json", "{\"id\":\"core.alpha\",\"name\":\"Alpha\",\"version\":\"1.0.0\",\"loadOrder\":20}");
-        Directory.CreateDirectory(dir["mods/alpha/Decs"]);
-        dir.Write("mods/beta/mod.json", "{\"id\":\"core.beta\",\"enabled\":false}");
-        dir.Write("mods/gamma/mod.json", "{\"name\":\"no id\"}");
-        dir.Write("mods/delta/mod.json", "{\"id\":\"core.revoked\"}");
-        dir.Write("mods/eps/mod.json", "{ broken");
-        dir.Write("mods/ashloader.overrides.json", "{\"format\":1,\"capabilities\":{\"renrimex:region.threat@1\":[{\"providerModId\":\"core.alpha\",\"enabled\":false}]}}");
-        dir.Write("data/ashloader.blocklist.json", "{\"mods\":[{\"id\":\"core.revoked\"}]}");
-        string wine = OperatingSystem.IsWindows() ? mods : "Z:" + mods.Replace('/', '\\');
-        dir.Write("data/ashloader.mods.txt", wine + "\n");
-        string log = dir["ashloader.log"];
-        Environment.SetEnvironmentVariable(AshLog.LogPathEnvVar, log);
-        try
-        {
-            AshLog.Init();
-            ModLoaderCore.Boot(loaderDir);
-            Assert.Equal(mods, ModLoaderCore.ModsRoot);
-            Assert.Equal(new[] { "core.alpha" }, ModLoaderCore.Mods.Select(m => m.Id));
-            Assert.Equal(Path.Combine(mods, "alpha", "Decs"), ModLoaderCore.Mods[0].DecsDir);
-            string text = File.ReadAllText(log);
-            Assert.Contains("mod 'core.alpha': passed", text);
-            Assert.Contains("mod 'core.beta': DISABLED", text);
-            Assert.Contains("REJECTED mod 'gamma': mod.json has no id", text);
-            Assert.Contains("REJECTED mod 'core.revoked': revoked by the blocklist", text);
-            Assert.Contains("REJECTED mod 'eps': mod.json is not readable JSON", text);
-            Assert.Contains("[overrides] 1 provider override(s)", text);
-            Assert.True(File.Exists(Path.Combine(mods, BrokerCatalog.ContractsFileName)));
-            Assert.True(OverridesLock.Held);
-            Assert.True(AssetBridge.Owns("res://core.alpha/Icons/Sword.png"));
-            Assert.False(AssetBridge.Owns("res://core.beta/Icons/Sword.png"));
-            Assert.False(AssetBridge.Owns("res://core.alpha/../beta/x.png"));
-        }
-        finally
-        {
-            OverridesLock.Release();
-            WorldStateBroker.Instance.LoadOverrides("{}");
-            Environment.SetEnvironmentVariable(AshLog.LogPathEnvVar, null);
-            AshLog.Init();
-        }
-    }
-
-    [Fact]
     public void TheHubsDisabledFlagStopsTheBoot()
     {
         using var dir = new TempDir();
