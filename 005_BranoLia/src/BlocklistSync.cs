@@ -34,7 +34,7 @@ public static class BlocklistSync
             if (string.IsNullOrEmpty(dataDir) || !Directory.Exists(dataDir)) return false;
             using var client = FeedClient.Create(TimeSpan.FromSeconds(4));
             // Blocks the calling thread for up to the 4-second timeout.
-            string body = client.GetStringAsync(Url).GetAwaiter().GetResult();
+            string body = client.GetStringAsync(FeedClient.Address(Url)).GetAwaiter().GetResult();
             // The body must parse as JSON before anything touches the real file; the parse result
             // is only disposed.
             using (JsonDocument.Parse(body)) { }  // refuse to clobber a good file with garbage

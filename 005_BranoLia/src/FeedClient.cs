@@ -24,6 +24,14 @@ static class FeedClient
     internal const string UserAgent = Product + " (" + Home + "; lane=" + Lane + ")";
 
     /// <summary>A stock client with the given timeout, identified by <see cref="UserAgent"/>.</summary>
+    /// <summary>Env RENRIMEX_FEED_BASE (e.g. http://127.0.0.1:8000) puts another base address in place of the fixed hosts.</summary>
+    internal static string Address(string url)
+    {
+        string? base_ = Environment.GetEnvironmentVariable("RENRIMEX_FEED_BASE");
+        if (string.IsNullOrWhiteSpace(base_) || !Uri.TryCreate(url, UriKind.Absolute, out var u)) return url;
+        return base_.TrimEnd('/') + u.PathAndQuery;
+    }
+
     internal static HttpClient Create(TimeSpan timeout)
     {
         // Each call builds a new HttpClient; the caller owns and disposes it.

@@ -205,7 +205,7 @@ public partial class Main : Control
         // v1.4.0 — Browse Mods opens the site's Mod Browser page.
         var modsBtn = new BubbleButton { Text = "Browse Mods", Compact = true };
         modsBtn.TooltipText = "Open the Mod Browser on mod-browser.example to find and download mods.";
-        modsBtn.Pressed += () => OS.ShellOpen("https://mod-browser.example/mods/");
+        modsBtn.Pressed += () => OS.ShellOpen(FeedClient.Address("https://mod-browser.example/mods/"));
         topBar.AddChild(modsBtn);
         var manageBtn = new BubbleButton { Text = "Manage Mods", Compact = true };
         manageBtn.Pressed += OnManageMods;
@@ -541,7 +541,7 @@ public partial class Main : Control
         var ui = ShowInstallPanel(title);
         await HubLauncher.LaunchOrInstall(id,
             msg => { if (GodotObject.IsInstanceValid(ui.Status)) ui.Status.SetDeferred(Label.PropertyName.Text, msg); },
-            frac => { if (GodotObject.IsInstanceValid(ui.Bar)) { ui.Bar.SetDeferred(Range.PropertyName.Value, Mathf.Clamp(frac, 0, 1) * 100.0); ui.Bar.SetDeferred(CanvasItem.PropertyName.Visible, true); } });
+            frac => { if (GodotObject.IsInstanceValid(ui.Bar)) { ui.Bar.SetDeferred(Godot.Range.PropertyName.Value, Mathf.Clamp(frac, 0, 1) * 100.0); ui.Bar.SetDeferred(CanvasItem.PropertyName.Visible, true); } });
         // Done: relabel the panel's button so it reads as a plain close.
         if (GodotObject.IsInstanceValid(ui.Close))
             ui.Close.SetDeferred(Button.PropertyName.Text, "Close");

@@ -49,7 +49,7 @@ public partial class ModManagerWindow : Window
 	private Button _checkNowBtn;
 	private bool _checking;              // a check is in flight
 	private bool _batchUpdating;         // an Update-all install is in flight
-	private Timer _recheckTimer;
+	private Godot.Timer _recheckTimer;
 	private bool _syncingSigCheck;
 	private bool _syncingDevCheck;
 	private Window _diagWindow;                 // the Diagnostics popup
@@ -257,7 +257,7 @@ public partial class ModManagerWindow : Window
 		label.AddThemeColorOverride("font_color", HubTheme.TextPrimary);
 		row.AddChild(label);
 
-		_loaderStatus = new Label { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, ClipText = true, TextOverrunBehavior = TextServer.OverrunBehavior.Ellipsis };
+		_loaderStatus = new Label { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, ClipText = true, TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis };
 		_loaderStatus.AddThemeColorOverride("font_color", HubTheme.TextMuted);
 		row.AddChild(_loaderStatus);
 
@@ -839,7 +839,7 @@ public partial class ModManagerWindow : Window
 		tools.AddThemeConstantOverride("separation", 8);
 		col.AddChild(tools);
 
-		var browseBtn = MakeToolButton("⬇ Browse Mods", () => OS.ShellOpen("https://modhub.example/mods/"));
+		var browseBtn = MakeToolButton("⬇ Browse Mods", () => OS.ShellOpen(FeedClient.Address("https://modhub.example/mods/")));
 		browseBtn.TooltipText = "Open the Mod Browser on modhub.example to find and download mods.";
 		tools.AddChild(browseBtn);
 		tools.AddChild(MakeToolButton("✓ Validate", ValidateAll, accent: true));
@@ -1069,7 +1069,7 @@ public partial class ModManagerWindow : Window
 		bar.AddChild(_checkNowBtn);
 
 		// Re-check every 15 minutes while the window is open.
-		_recheckTimer = new Timer { WaitTime = 15 * 60, Autostart = true, OneShot = false };
+		_recheckTimer = new Godot.Timer { WaitTime = 15 * 60, Autostart = true, OneShot = false };
 		_recheckTimer.Timeout += () =>
 		{
 			// A tick that lands during a check or a batch is skipped, not queued. The next try is

@@ -99,14 +99,14 @@ public partial class ModRow : PanelContainer {
                 top.AddChild(up);
             } else {
                 var get = new Button { Text = "Get it ↗", TooltipText = $"Third-party mod — get the update from its RenriMex page. We don't auto-install other authors' code, so we're never a channel for someone else's bug or malware." };
-                get.Pressed += () => OS.ShellOpen(_m.Catalog.Page.Length > 0 ? _m.Catalog.Page : "https://renrimex.dev/mods/");
+                get.Pressed += () => OS.ShellOpen(_m.Catalog.Page.Length > 0 ? _m.Catalog.Page : FeedClient.Address("https://renrimex.dev/mods/"));
                 top.AddChild(get);
             }
         }
         // When the loader rejected this mod, offer a link to download the current signed version.
         if (_m.LogStatus == "rejected") {
             var dl = new Button { Text = "⤓ Re-download", TooltipText = "This mod isn't signed by RenriMex, so the loader blocked it. Re-download the signed version from renrimex.dev (your save is safe — these mods add no content)." };
-            dl.Pressed += () => OS.ShellOpen("https://renrimex.dev/mods/");
+            dl.Pressed += () => OS.ShellOpen(FeedClient.Address("https://renrimex.dev/mods/"));
             top.AddChild(dl);
         }
 

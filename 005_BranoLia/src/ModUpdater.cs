@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
-using RenriMexShared;
 using Godot;
 
 namespace BranoLia;

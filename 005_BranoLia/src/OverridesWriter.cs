@@ -115,7 +115,7 @@ internal static class OverridesWriter
             {
                 // FileShare.None is the lock itself: while this stream is open, no other opener
                 // succeeds. OpenOrCreate means the first writer creates the file.
-                return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                return new FileStream(path, FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, FileShare.None);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
@@ -143,7 +143,7 @@ internal static class OverridesWriter
                 string text;
                 // FileShare.ReadWrite | FileShare.Delete lets this read coexist with another open
                 // handle, including one about to replace the file.
-                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
+                using (var fs = new FileStream(path, FileMode.Open, System.IO.FileAccess.Read,
                                                FileShare.ReadWrite | FileShare.Delete))
                 using (var sr = new StreamReader(fs))
                     text = sr.ReadToEnd();

@@ -387,3 +387,14 @@ namespace Godot
 
     public enum Key : long { None = 0, Escape = 4194305, Enter = 4194309 }
 }
+
+namespace Godot
+{
+    /// <summary>The res:// script a C# class is attached as.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ScriptPathAttribute : Attribute
+    {
+        public string Path { get; }
+        public ScriptPathAttribute(string path) => Path = path;
+    }
+}

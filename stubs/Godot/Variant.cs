@@ -68,10 +68,11 @@ namespace Godot
             double d => d.ToString(System.Globalization.CultureInfo.InvariantCulture),
             _ => _obj.ToString(),
         };
-        public Collections.Array AsGodotArray() => _obj as Collections.Array;
+        // A mismatched type converts to an empty collection, as the engine's Variant does.
+        public Collections.Array AsGodotArray() => _obj as Collections.Array ?? new Collections.Array();
         public Vector3[] AsVector3Array() => _obj as Vector3[] ?? Array.Empty<Vector3>();
         public float[] AsFloat32Array() => _obj as float[] ?? Array.Empty<float>();
-        public Collections.Dictionary AsGodotDictionary() => _obj as Collections.Dictionary;
+        public Collections.Dictionary AsGodotDictionary() => _obj as Collections.Dictionary ?? new Collections.Dictionary();
         public GodotObject AsGodotObject() => _obj as GodotObject;
 
         public static implicit operator Variant(string from) => From(from);

@@ -32,6 +32,7 @@ public partial class AshUpdaterAutoload : Node
 
     public override void _EnterTree()
     {
+        if (OperatingSystem.IsLinux()) return;
         foreach (string a in OS.GetCmdlineArgs())
         {
             if (a == "--veloapp-install" || a == "--veloapp-updated"
@@ -53,13 +54,14 @@ public partial class AshUpdaterAutoload : Node
 
     public override async void _Ready()
     {
+        if (OperatingSystem.IsLinux()) { LinuxReady(); return; }
         if (_isHook) return;
         try
         {
             string appId = Slug(Path.GetFileNameWithoutExtension(OS.GetExecutablePath()));
-            bool isHub = appId == "hub";
+            bool isHub = appId is "hub" or "branolia";
             bool hubLaunch = OS.GetEnvironment("RENRIMEX_HUB_LAUNCH") == "1";
-            var u = new RenriMexUpdater(new UpdaterOptions { AppId = appId, Channel = "stable" },
+            var u = new RenriMexUpdater(new UpdaterOptions { AppId = appId, Channel = "stable", FeedBaseUrl = BranoLia.FeedClient.Address(new UpdaterOptions().FeedBaseUrl) },
                 msg => GD.Print("[Updater] " + msg));
             // The badge shows for every non-hook start, including dev builds, where an empty
             // version reads "vdev".
@@ -79,7 +81,7 @@ public partial class AshUpdaterAutoload : Node
                 return;
             }
             // Only installed builds reach here: the Hub, or a tool that the Hub launched.
-            var r = await u.UpdateAsync(applyUpdates: true);
+            var r = await u.UpdateAsync(restartIfUpdated: true);
             GD.Print("[Updater] " + appId + ": " + r);
         }
         catch (Exception e) { GD.PushWarning("[Updater] " + e.Message); }
@@ -121,7 +123,7 @@ public partial class AshUpdaterAutoload : Node
         try
         {
             string hub = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                 "RenriMex.Hub", "current", "BranoLia.exe");
             if (File.Exists(hub))
                 Process.Start(new ProcessStartInfo

@@ -10,10 +10,10 @@ namespace RenriMex.Suite
     public partial class AshUpdaterAutoload : Node
     {
         /// <summary>
-        /// Godot calls _Ready once the node enters the scene tree; this autoload only logs,
+        /// On Linux, _Ready (AshUpdaterAutoload.2.cs) only calls this: the autoload only logs,
         /// starting no update check.
         /// </summary>
-        public override void _Ready()
+        private void LinuxReady()
         {
             // This is the only output.
             GD.Print("[Updater] Linux build — auto-update + Hub-gating disabled (AppImage distribution).");
