@@ -215,7 +215,7 @@ public class LoaderInGameTests
             File.Copy(f, to, true);
         }
         foreach (var dll in new[] { "AshLoader.dll", "AshHarmony.dll", "AshAssetBridge.dll" })
-            File.Copy(Path.Combine(Game.LoaderBin, dll), Path.Combine(data, dll));
+            File.Copy(Path.Combine(Game.LoaderBin, dll), Path.Combine(data, dll), true);
         File.WriteAllText(Path.Combine(data, "ashloader.mods.txt"), Game.Mods);
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GodotHost")) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { Path.Combine(data, "Ascent of Ashes.dll"), "--root", "Ascent.Engine.GameRoot" }) psi.ArgumentList.Add(a);
