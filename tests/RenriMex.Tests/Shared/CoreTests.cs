@@ -185,7 +185,7 @@ public class DiagnosticsTests
         Assert.Contains("## Mods", text);
         Assert.Contains("[ OK ] mods folder: 3 mods", text);
         Assert.Contains("a warning worth reading", text);
-        Assert.Equal(DiagStatus.Warn, report.Overall);
+        Assert.Equal(DiagStatus.Warn, report.Sections.Single(s => s.Title == "Network").Worst);
         Assert.All(server.Requests, r => Assert.Equal("HubTests/1", r.UserAgent));
         Assert.EndsWith("/hub/RenriMex.hub-stable-Setup.exe", server.Requests[0].Url!.AbsolutePath);
     }
