@@ -1,12 +1,13 @@
 // Stand-in for the Godot engine's own part: the command line.
-//   GodotHost <project.dll> --root <Type> [--autoload <Type>]... [--press <button text>]...
+//   GodotHost <project.dll> --root <Type> [--autoload <Type>]... [--press <button text>]... [--choose <path>]...
 //             [--frames N] [--name <project name>] [-- <user args>]
+// --press clicks a visible button; --choose picks a path in the open file dialog; they run in the order given.
 using Godot;
 using Godot.Host;
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: GodotHost <project.dll> --root <Type> [--autoload <Type>]... [--press <text>]... [--frames N] [--name <project>] [-- args]");
+    Console.Error.WriteLine("usage: GodotHost <project.dll> --root <Type> [--autoload <Type>]... [--press <text>]... [--choose <path>]... [--frames N] [--name <project>] [-- args]");
     return 2;
 }
 
@@ -15,7 +16,7 @@ string dll = args[0];
 string root = null, name = null;
 int frames = 600;
 var autoloads = new List<string>();
-var presses = new List<string>();
+var actions = new List<(string Kind, string Value)>();
 int i = 1;
 for (; i < args.Length && args[i] != "--"; i++)
 {
@@ -24,7 +25,7 @@ for (; i < args.Length && args[i] != "--"; i++)
     {
         case "--root": root = v; i++; break;
         case "--autoload": autoloads.Add(v); i++; break;
-        case "--press": presses.Add(v); i++; break;
+        case "--press": case "--choose": actions.Add((args[i], v)); i++; break;
         case "--frames": frames = int.Parse(v!); i++; break;
         case "--name": name = v; i++; break;
         default: return Usage();
@@ -44,10 +45,11 @@ host.Add((Node)Activator.CreateInstance(Find(root))!);
 int settle = Math.Min(60, frames);
 host.Frames(settle);
 int used = settle;
-foreach (var p in presses)
+foreach (var (kind, value) in actions)
 {
     if (host.Quit) break;
-    if (!host.Press(p)) Console.Error.WriteLine($"[GodotHost] no visible button '{p}'");
+    if (kind == "--press" && !host.Press(value)) Console.Error.WriteLine($"[GodotHost] no visible button '{value}'");
+    if (kind == "--choose" && !host.Choose(value)) Console.Error.WriteLine($"[GodotHost] no open file dialog for '{value}'");
     host.Frames(settle);
     used += settle;
 }
