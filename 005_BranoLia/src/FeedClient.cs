@@ -23,7 +23,6 @@ static class FeedClient
     // matched on both sides.
     internal const string UserAgent = Product + " (" + Home + "; lane=" + Lane + ")";
 
-    /// <summary>A stock client with the given timeout, identified by <see cref="UserAgent"/>.</summary>
     /// <summary>Env RENRIMEX_FEED_BASE (e.g. http://127.0.0.1:8000) puts another base address in place of the fixed hosts.</summary>
     internal static string Address(string url)
     {
@@ -32,6 +31,7 @@ static class FeedClient
         return base_.TrimEnd('/') + u.PathAndQuery;
     }
 
+    /// <summary>A stock client with the given timeout, identified by <see cref="UserAgent"/>.</summary>
     internal static HttpClient Create(TimeSpan timeout)
     {
         // Each call builds a new HttpClient; the caller owns and disposes it.

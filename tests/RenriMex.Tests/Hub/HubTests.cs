@@ -20,7 +20,7 @@ public sealed class HubRun : IDisposable
         Directory.CreateDirectory(Dir["mods"]);
         foreach (var (name, value) in new[] { ("GODOT_USER_DIR", Dir["user"]), ("RENRIMEX_MODS_ROOT", Dir["mods"]), ("RENRIMEX_FEED_BASE", "http://127.0.0.1:1"), ("RENRIMEX_GAME_DIR", Dir["nogame"]) }.Concat(env))
         {
-            _saved[name] = Environment.GetEnvironmentVariable(name);
+            _saved.TryAdd(name, Environment.GetEnvironmentVariable(name));
             Environment.SetEnvironmentVariable(name, value);
         }
         Host = new Host("RenriMex Hub");
