@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Godot.Host;
 using RenriMex.ModLoader;
 using RenriMex.Shared.Contracts;
@@ -204,33 +203,18 @@ public class LoaderInGameTests
     [Fact]
     public void TheStartupHookBootsTheLoaderInTheGameProcess()
     {
-        using var dir = new TempDir();
-        string library = Path.Combine(Repo.Root, "stubs", "Game", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!, "net8.0", "library");
-        string data = Path.Combine(dir.Path, "Ascent of Ashes", "data_Ascent of Ashes_windows_x86_64");
-        Directory.CreateDirectory(data);
-        foreach (var f in Directory.GetFiles(Path.Combine(library, "steamapps", "common", "Ascent of Ashes"), "*", SearchOption.AllDirectories))
-        {
-            string to = Path.Combine(dir.Path, "Ascent of Ashes", Path.GetRelativePath(Path.Combine(library, "steamapps", "common", "Ascent of Ashes"), f));
-            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            File.Copy(f, to, true);
-        }
+        using var g = new RenriMex.Tests.Hub.GameLayout();
         foreach (var dll in new[] { "AshLoader.dll", "AshHarmony.dll", "AshAssetBridge.dll" })
-            File.Copy(Path.Combine(Game.LoaderBin, dll), Path.Combine(data, dll), true);
-        File.WriteAllText(Path.Combine(data, "ashloader.mods.txt"), Game.Mods);
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GodotHost")) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { Path.Combine(data, "Ascent of Ashes.dll"), "--root", "Ascent.Engine.GameRoot" }) psi.ArgumentList.Add(a);
-        psi.Environment["DOTNET_STARTUP_HOOKS"] = Path.Combine(data, "AshLoader.dll");
-        psi.Environment["GODOT_USER_DIR"] = dir["user"];
-        psi.Environment["ASHLOADER_LOG"] = dir["loader.log"];
-        using var p = Process.Start(psi)!;
-        string stdout = p.StandardOutput.ReadToEnd();
-        p.WaitForExit(120_000);
-        Assert.Equal(0, p.ExitCode);
+            File.Copy(Path.Combine(Game.LoaderBin, dll), Path.Combine(g.Data, dll), true);
+        File.WriteAllText(Path.Combine(g.Data, "ashloader.mods.txt"), Game.Mods);
+        var (exit, stdout) = RenriMex.Tests.Hub.HostProcess.Run(new[] { g.GameDll, "--root", "Ascent.Engine.GameRoot" },
+            ("DOTNET_STARTUP_HOOKS", Path.Combine(g.Data, "AshLoader.dll")), ("GODOT_USER_DIR", g.Dir["user"]), ("ASHLOADER_LOG", g.Dir["loader.log"]));
+        Assert.Equal(0, exit);
         Assert.Contains("IronIngot: icon Ironhold/ore 16x16 BptcRgba", stdout);
-        string log = File.ReadAllText(dir["loader.log"]);
+        string log = File.ReadAllText(g.Dir["loader.log"]);
         Assert.Contains("Startup hook fired.", log);
         Assert.Contains("Game assembly not loaded yet — the loader boots when it arrives.", log);
         Assert.Contains("mod 'Ironhold': passed", log);
-        Assert.True(File.Exists(Path.Combine(data, "ashloader.compat.json")));
+        Assert.True(File.Exists(Path.Combine(g.Data, "ashloader.compat.json")));
     }
 }
