@@ -31,6 +31,9 @@ static class FeedClient
         return base_.TrimEnd('/') + u.PathAndQuery;
     }
 
+    /// <summary>The update feed's base address, after <see cref="Address"/>.</summary>
+    internal static string UpdateFeedBase => Address(new RenriMex.Updater.UpdaterOptions().FeedBaseUrl);
+
     /// <summary>A stock client with the given timeout, identified by <see cref="UserAgent"/>.</summary>
     internal static HttpClient Create(TimeSpan timeout)
     {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RenriMex.Shared.Core;
-using RenriMex.Updater;
 
 namespace BranoLia;
 
@@ -14,7 +13,7 @@ public static class HubDiagnostics
         AppId = "hub",
         AppDisplayName = "RenriMex Hub",
         AppVersion = AppVersion.Current,
-        FeedBaseUrl = FeedClient.Address(new UpdaterOptions().FeedBaseUrl),
+        FeedBaseUrl = FeedClient.UpdateFeedBase,
         ClientUserAgent = FeedClient.UserAgent,
         IsInstalled = HubUpdateStatus.State != HubUpdateStatus.Kind.NotInstalled && !AppVersion.IsDev,
         InstallRoot = ModLoaderPatcher.BundledLoaderDir(),

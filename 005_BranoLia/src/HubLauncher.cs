@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Godot;
 using RenriMex.Shared.Core;
 using RenriMex.Shared.Integration;
-using RenriMex.Updater;
 
 namespace BranoLia;
 
@@ -35,7 +34,7 @@ public static class HubLauncher
         string tool = "renrimex_" + id;
         if (ToolLocator.LocateExportedExecutable(tool) is null)
         {
-            string url = new DiagnosticsContext { AppId = id, FeedBaseUrl = FeedClient.Address(new UpdaterOptions().FeedBaseUrl) }.ProbeUrl;
+            string url = new DiagnosticsContext { AppId = id, FeedBaseUrl = FeedClient.UpdateFeedBase }.ProbeUrl;
             string setup = Path.Combine(Path.GetTempPath(), Path.GetFileName(url));
             status($"Downloading {id}…");
             try { await Task.Run(() => FeedClient.DownloadResumable(url, setup, id, status, _ => { }, f => fraction?.Invoke(f))); }

@@ -26,7 +26,7 @@ public static class HubUpdateStatus
         if (_updater != null) return _updater;
         // The Windows autoload runs VelopackApp at start; elsewhere the default locator is set here.
         if (!VelopackLocator.IsCurrentSet) VelopackApp.Build().Run();
-        return _updater = new RenriMexUpdater(new UpdaterOptions { AppId = "hub", FeedBaseUrl = FeedClient.Address(new UpdaterOptions().FeedBaseUrl) },
+        return _updater = new RenriMexUpdater(new UpdaterOptions { AppId = "hub", FeedBaseUrl = FeedClient.UpdateFeedBase },
             msg => GD.Print("[HubUpdate] " + msg));
     }
 

@@ -16,7 +16,7 @@ public static class LinuxUpdater
     {
         string? appImage = Environment.GetEnvironmentVariable("APPIMAGE");
         if (string.IsNullOrEmpty(appImage) || !File.Exists(appImage) || AppVersion.IsDev) return false;
-        string feed = new UpdaterOptions { AppId = "hub", FeedBaseUrl = FeedClient.Address(new UpdaterOptions().FeedBaseUrl) }.FeedUrl + "/linux/";
+        string feed = new UpdaterOptions { AppId = "hub", FeedBaseUrl = FeedClient.UpdateFeedBase }.FeedUrl + "/linux/";
         using var http = FeedClient.Create(TimeSpan.FromSeconds(20));
         string latest = (await http.GetStringAsync(feed + "VERSION")).Trim();
         if (AppVersion.Compare(latest, AppVersion.Current) <= 0) return false;

@@ -112,7 +112,7 @@ public partial class ResolutionPanelWindow : Window
         if (_status.Text.Length == 0) _status.Text = "Changes apply the next time the game starts.";
         foreach (var cap in caps)
         {
-            var (card, _) = (new PanelContainer(), 0);
+            var card = new PanelContainer();
             card.AddThemeStyleboxOverride("panel", HubTheme.Card());
             var rows = new VBoxContainer();
             card.AddChild(rows);

@@ -9,18 +9,8 @@ namespace Godot
         public Color Modulate { get; set; } = new(1, 1, 1, 1);
         public Material Material { get; set; }
         public bool ShowBehindParent { get; set; }
-        public void Show() => Visible = true;
         public void Hide() => Visible = false;
 
-        public bool IsVisibleInTree()
-        {
-            for (Node n = this; n != null; n = n.GetParent())
-            {
-                if (n is CanvasItem c && !c.Visible) return false;
-                if (n is Window w && !w.Visible) return false;
-            }
-            return IsInsideTree();
-        }
 
         public new partial class PropertyName : Node.PropertyName
         {
@@ -72,7 +62,6 @@ namespace Godot
         public MouseFilterEnum MouseFilter { get; set; }
         public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
         public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
-        public float SizeFlagsStretchRatio { get; set; } = 1f;
         public Theme Theme { get; set; }
         public StringName ThemeTypeVariation { get; set; } = "";
         public string TooltipText { get; set; } = "";
@@ -80,15 +69,12 @@ namespace Godot
         public void AddThemeColorOverride(StringName name, Color color) => ThemeOverrides["color/" + name] = color;
         public void AddThemeConstantOverride(StringName name, int constant) => ThemeOverrides["constant/" + name] = constant;
         public void AddThemeFontSizeOverride(StringName name, int fontSize) => ThemeOverrides["font_size/" + name] = fontSize;
-        public void AddThemeFontOverride(StringName name, Font font) => ThemeOverrides["font/" + name] = font;
         public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => ThemeOverrides["stylebox/" + name] = stylebox;
-        public void AddThemeIconOverride(StringName name, Texture2D texture) => ThemeOverrides["icon/" + name] = texture;
 
         /// <summary>No layout is computed: the minimum size is the custom one.</summary>
         public Vector2 GetCombinedMinimumSize() => CustomMinimumSize;
         public void UpdateMinimumSize() { }
         public void GrabFocus() { }
-        public void ReleaseFocus() { }
 
         public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
         {
@@ -134,9 +120,7 @@ namespace Godot
     {
         public enum ScrollMode : long { Disabled = 0, Auto = 1, ShowAlways = 2, ShowNever = 3 }
         public ScrollMode HorizontalScrollMode { get; set; } = ScrollMode.Auto;
-        public ScrollMode VerticalScrollMode { get; set; } = ScrollMode.Auto;
         public int ScrollVertical { get; set; }
-        public int ScrollHorizontal { get; set; }
     }
 
     public partial class Separator : Control { }
@@ -278,11 +262,9 @@ namespace Godot
         public event IdPressedEventHandler IdPressed;
         internal readonly List<(string Label, int Id, bool Checkable, bool Checked)> Items = new();
 
-        public void AddItem(string label, int id = -1, Key accel = Key.None) => Items.Add((label, id < 0 ? Items.Count : id, false, false));
         public void AddCheckItem(string label, int id = -1, Key accel = Key.None) => Items.Add((label, id < 0 ? Items.Count : id, true, false));
         public void SetItemChecked(int index, bool @checked) { var i = Items[index]; Items[index] = (i.Label, i.Id, i.Checkable, @checked); }
         public bool IsItemChecked(int index) => Items[index].Checked;
-        public int ItemCount => Items.Count;
 
         /// <summary>The user picking an item.</summary>
         internal void Pick(int index) => IdPressed?.Invoke(Items[index].Id);
@@ -311,11 +293,6 @@ namespace Godot
         }
 
         public string DialogText { get => _text.Text; set => _text.Text = value; }
-        public string OkButtonText { get => _ok.Text; set => _ok.Text = value; }
-        public bool DialogHideOnOk { get; set; } = true;
-        public bool DialogAutowrap { get; set; }
-        public Button GetOkButton() => _ok;
-        public Label GetLabel() => _text;
 
         public Button AddButton(string text, bool right = false, string action = "")
         {
@@ -338,8 +315,6 @@ namespace Godot
     {
         readonly Button _cancel;
         public ConfirmationDialog() { _cancel = AddCancelButton("Cancel"); }
-        public string CancelButtonText { get => _cancel.Text; set => _cancel.Text = value; }
-        public Button GetCancelButton() => _cancel;
     }
 
     public partial class FileDialog : ConfirmationDialog

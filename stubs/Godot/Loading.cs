@@ -30,7 +30,6 @@ namespace Godot
             lock (Loaders) { if (atFront) Loaders.Insert(0, formatLoader); else Loaders.Add(formatLoader); }
         }
 
-        public static void RemoveResourceFormatLoader(ResourceFormatLoader formatLoader) { lock (Loaders) Loaders.Remove(formatLoader); }
 
         static ResourceFormatLoader LoaderFor(string path, string typeHint)
         {
@@ -90,7 +89,6 @@ namespace Godot
         internal byte[] Bin;
         internal string BaseDir = "";
         internal string SceneName = "";
-        public string BasePath { get => BaseDir; set => BaseDir = value; }
         public string Filename { get; set; } = "";
     }
 

@@ -155,7 +155,6 @@ namespace Godot
     public static partial class Colors
     {
         public static Color White => new(1, 1, 1, 1);
-        public static Color Black => new(0, 0, 0, 1);
         public static Color Transparent => new(1, 1, 1, 0);
     }
 

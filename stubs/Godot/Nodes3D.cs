@@ -8,7 +8,6 @@ namespace Godot
         public Vector3 Rotation { get; set; }
         public Vector3 Scale { get; set; } = new(1, 1, 1);
         public bool Visible { get; set; } = true;
-        public void Show() => Visible = true;
         public void Hide() => Visible = false;
     }
 
@@ -27,13 +26,9 @@ namespace Godot
 
     public partial class MeshInstance3D : GeometryInstance3D
     {
-        readonly Dictionary<int, Material> _overrides = new();
         public Mesh Mesh { get; set; }
         public Skin Skin { get; set; }
-        public NodePath Skeleton { get; set; } = "..";
-        public Material GetSurfaceOverrideMaterial(int surface) => _overrides.TryGetValue(surface, out var m) ? m : null;
-        public void SetSurfaceOverrideMaterial(int surface, Material material) => _overrides[surface] = material;
-        public int GetSurfaceOverrideMaterialCount() => Mesh?.GetSurfaceCount() ?? 0;
+        public Material GetSurfaceOverrideMaterial(int surface) => null;   // nothing sets an override here
     }
 
     public partial class GpuParticles3D : GeometryInstance3D
@@ -63,7 +58,6 @@ namespace Godot
     public partial class Camera3D : Node3D
     {
         public bool Current { get; set; }
-        public float Fov { get; set; } = 75;
     }
 
     public partial class Skeleton3D : Node3D
@@ -71,8 +65,6 @@ namespace Godot
         readonly List<string> _bones = new();
         public int GetBoneCount() => _bones.Count;
         public void AddBone(string name) => _bones.Add(name);
-        public int FindBone(string name) => _bones.IndexOf(name);
-        public string GetBoneName(int boneIdx) => _bones[boneIdx];
     }
 
     public partial class AnimationMixer : Node
@@ -86,8 +78,6 @@ namespace Godot
             return Error.Ok;
         }
 
-        public AnimationLibrary GetAnimationLibrary(StringName name) => _libraries.TryGetValue(name, out var l) ? l : null;
-        public bool HasAnimation(StringName name) => GetAnimation(name) != null;
 
         /// <summary>"name" looks in the default ("") library, "lib/name" in library "lib".</summary>
         public Animation GetAnimation(StringName name)
@@ -108,7 +98,6 @@ namespace Godot
         public StringName CurrentAnimation { get; private set; } = "";
         public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false) => CurrentAnimation = name ?? Autoplay;
         public void Stop(bool keepState = false) => CurrentAnimation = "";
-        public bool IsPlaying() => !CurrentAnimation.IsEmpty;
         public override void _Ready() { if (!string.IsNullOrEmpty(Autoplay)) Play(Autoplay); }
     }
 }

@@ -196,7 +196,6 @@ namespace Godot
         public Node GetParent() => _parent;
         public SceneTree GetTree() => _tree;
         public bool IsInsideTree() => _tree != null;
-        public bool IsNodeReady() => _readyDone;
 
         public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) =>
             new(_children.Where(c => includeInternal || !c._internal));
@@ -238,7 +237,6 @@ namespace Godot
         public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
         public Node GetNode(NodePath path) => GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{Name}\").");
         public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
-        public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
 
         /// <summary>Descendants whose name matches <paramref name="pattern"/> (* and ? wildcards) and whose class is <paramref name="type"/>.</summary>
         public Godot.Collections.Array<Node> FindChildren(string pattern, string type = "", bool recursive = true, bool owned = true)
@@ -410,7 +408,6 @@ namespace Godot
         }
 
         public void Stop() { _running = false; TimeLeft = 0; }
-        public bool IsStopped() => !_running;
 
         public override void _EnterTree() { if (Autostart && !_running) Start(); }
 
@@ -504,8 +501,6 @@ namespace Godot
         public Tween SetEase(EaseType ease) => this;
         public Tween SetTrans(TransitionType trans) => this;
         public void Kill() => _killed = true;
-        public bool IsValid() => !_killed && _steps.Count > 0;
-        public bool IsRunning() => IsValid();
 
         internal bool Advance(double delta)
         {
@@ -563,7 +558,6 @@ namespace Godot
 
         public int GetWindowId() => _id;
         public void GrabFocus() { }
-        public void Show() => Visible = true;
         public void Hide() => Visible = false;
 
         public void PopupCentered(Vector2I? minsize = null)

@@ -50,14 +50,8 @@ namespace Godot
         public void SetColor(StringName name, StringName themeType, Color color) => _items[("color", name, themeType)] = color;
         public void SetFont(StringName name, StringName themeType, Font font) => _items[("font", name, themeType)] = font;
         public void SetFontSize(StringName name, StringName themeType, int fontSize) => _items[("font_size", name, themeType)] = fontSize;
-        public void SetConstant(StringName name, StringName themeType, int constant) => _items[("constant", name, themeType)] = constant;
-        public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => _items[("stylebox", name, themeType)] = texture;
         public Color GetColor(StringName name, StringName themeType) => _items.TryGetValue(("color", name, themeType), out var v) ? (Color)v : default;
-        public int GetFontSize(StringName name, StringName themeType) => _items.TryGetValue(("font_size", name, themeType), out var v) ? (int)v : 0;
         public void SetTypeVariation(StringName themeType, StringName baseType) => _variations[themeType] = baseType;
-        public bool IsTypeVariation(StringName themeType, StringName baseType) => _variations.TryGetValue(themeType, out var b) && b == baseType;
-        public Font DefaultFont { get; set; }
-        public int DefaultFontSize { get; set; } = -1;
     }
 
     public partial class Font : Resource { }
@@ -89,14 +83,12 @@ namespace Godot
         public virtual int GetWidth() => 0;
         public virtual int GetHeight() => 0;
         public virtual Image GetImage() => null;
-        public Vector2 GetSize() => new(GetWidth(), GetHeight());
     }
 
     public partial class ImageTexture : Texture2D
     {
         Image _image;
         public static ImageTexture CreateFromImage(Image image) => image == null ? null : new ImageTexture { _image = image };
-        public void SetImage(Image image) => _image = image;
         public override int GetWidth() => _image?.GetWidth() ?? 0;
         public override int GetHeight() => _image?.GetHeight() ?? 0;
         public override Image GetImage() => _image;
@@ -142,7 +134,6 @@ namespace Godot
             if (point >= 0 && point < c.Length) { c[point] = color; Colors = c; }
         }
 
-        public int GetPointCount() => Colors.Length;
     }
 
     public partial class Curve : Resource
@@ -155,7 +146,6 @@ namespace Godot
             Points.Sort((a, b) => a.X.CompareTo(b.X));
             return Points.IndexOf(position);
         }
-        public int PointCount => Points.Count;
     }
 
     /// <summary>Pixel data kept as bytes. Formats and sizes are real; decoders give blank pixels of the decoded size.</summary>
@@ -174,7 +164,6 @@ namespace Godot
         public bool HasMipmaps() => _mipmaps;
         public byte[] GetData() => _data;
         public bool IsEmpty() => _width == 0 || _height == 0;
-        public Vector2I GetSize() => new(_width, _height);
 
         static int PixelSize(Format f) => f switch { Format.L8 or Format.R8 => 1, Format.La8 or Format.Rg8 or Format.Rgba4444 => 2, Format.Rgb8 => 3, Format.Rf => 4, Format.Rgbaf => 16, _ => 4 };
         static bool Compressed(Format f) => f >= Format.Dxt1;
@@ -226,18 +215,6 @@ namespace Godot
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) return default;
-            int o = (y * _width + x) * PixelSize(_format);
-            return _format switch
-            {
-                Format.Rgba8 => new Color(_data[o] / 255f, _data[o + 1] / 255f, _data[o + 2] / 255f, _data[o + 3] / 255f),
-                Format.Rgb8 => new Color(_data[o] / 255f, _data[o + 1] / 255f, _data[o + 2] / 255f),
-                Format.L8 => new Color(_data[o] / 255f, _data[o] / 255f, _data[o] / 255f),
-                _ => default,
-            };
-        }
 
         public void Fill(Color color) { for (int y = 0; y < _height; y++) for (int x = 0; x < _width; x++) SetPixel(x, y, color); }
 
@@ -286,7 +263,6 @@ namespace Godot
             return Error.Ok;
         }
 
-        public void Resize(int width, int height, int interpolation = 1) => Set(width, height, _mipmaps, _format, new byte[DataSize(width, height, _mipmaps, _format)]);
 
         /// <summary>Reads the PNG header for its size; the pixels stay blank.</summary>
         public Error LoadPngFromBuffer(byte[] buffer)
@@ -433,18 +409,6 @@ namespace Godot
             TextureParam.Emission => EmissionTexture, TextureParam.Normal => NormalTexture, TextureParam.AmbientOcclusion => AOTexture, _ => null,
         };
 
-        public void SetTexture(TextureParam param, Texture2D texture)
-        {
-            switch (param)
-            {
-                case TextureParam.Albedo: AlbedoTexture = texture; break;
-                case TextureParam.Metallic: MetallicTexture = texture; break;
-                case TextureParam.Roughness: RoughnessTexture = texture; break;
-                case TextureParam.Emission: EmissionTexture = texture; break;
-                case TextureParam.Normal: NormalTexture = texture; break;
-                case TextureParam.AmbientOcclusion: AOTexture = texture; break;
-            }
-        }
     }
 
     public partial class StandardMaterial3D : BaseMaterial3D { }
@@ -521,9 +485,6 @@ namespace Godot
         public Godot.Collections.Array SurfaceGetArrays(int surfIdx) => Surfaces[surfIdx].Arrays;
         public ArrayFormat SurfaceGetFormat(int surfIdx) => Surfaces[surfIdx].Format;
         public PrimitiveType SurfaceGetPrimitiveType(int surfIdx) => Surfaces[surfIdx].Primitive;
-        public string SurfaceGetName(int surfIdx) => Surfaces[surfIdx].Name;
-        public void SurfaceSetName(int surfIdx, string name) => Surfaces[surfIdx].Name = name;
-        public void ClearSurfaces() => Surfaces.Clear();
     }
 
     public partial class PrimitiveMesh : Mesh
@@ -565,8 +526,6 @@ namespace Godot
 
         public int GetTrackCount() => Tracks.Count;
         public void TrackSetPath(int trackIdx, NodePath path) => Tracks[trackIdx].Path = path;
-        public NodePath TrackGetPath(int trackIdx) => Tracks[trackIdx].Path;
-        public int TrackGetKeyCount(int trackIdx) => Tracks[trackIdx].Keys.Count;
         public int TrackInsertKey(int trackIdx, double time, Variant key, float transition = 1f) { Tracks[trackIdx].Keys.Add((time, key)); return Tracks[trackIdx].Keys.Count - 1; }
         public int PositionTrackInsertKey(int trackIdx, double time, Vector3 position) => TrackInsertKey(trackIdx, time, position);
         public int RotationTrackInsertKey(int trackIdx, double time, Quaternion rotation) => TrackInsertKey(trackIdx, time, rotation);
@@ -660,7 +619,6 @@ namespace Godot
             if (root != null && !string.IsNullOrEmpty(ResourcePath)) root.SceneFilePath = ResourcePath;
             return root;
         }
-        public bool CanInstantiate() => _packed != null;
     }
 
     internal static class Crc

@@ -75,7 +75,7 @@ public sealed class Host
     };
 
     /// <summary>The visible buttons whose text is <paramref name="text"/> (exact first, then trimmed of symbols).</summary>
-    public IEnumerable<BaseButton> ButtonsNamed(string text)
+    IEnumerable<BaseButton> ButtonsNamed(string text)
     {
         var all = Tree.Root.SelfAndDescendants().OfType<BaseButton>().Where(Shown).ToList();
         var exact = all.Where(b => TextOf(b) == text).ToList();
@@ -149,7 +149,7 @@ public sealed class Host
         return asm;
     }
 
-    public static unsafe bool InitGameAssembly(Assembly asm)
+    static unsafe bool InitGameAssembly(Assembly asm)
     {
         var init = asm.GetType("GodotPlugins.Game.Main")?.GetMethod("InitializeFromGameProject", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
         if (init == null) return false;

@@ -1,7 +1,6 @@
 extern alias hub;
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
 using System.Text;
 using Godot;
 using hub::BranoLia;
@@ -317,19 +316,17 @@ public class HubWithGameTests
         Mod(g, "alpha", "{\"id\":\"alpha\",\"version\":\"1.0.0\"}");
         Mod(g, "beta", "{\"id\":\"beta\",\"version\":\"1.0.0\"}");
         Mod(g, "gamma", "{\"id\":\"gamma\",\"version\":\"1.0.0\"}");
-        LocalServer? feed = null;
-        feed = new LocalServer(ctx => ctx.Request.Url!.AbsolutePath switch
+        using var feed = new LocalServer(ctx => ctx.Request.Url!.AbsolutePath switch
         {
             "/mods/catalog.json" => LocalServer.Send(ctx, Encoding.UTF8.GetBytes(
                 "{\"loader\":{\"recommendedAoABuild\":\"999\"},\"mods\":[" +
-                $"{{\"id\":\"alpha\",\"version\":\"1.1.0\",\"url\":\"{feed!.Url}alpha.zip\",\"firstParty\":true}}," +
-                $"{{\"id\":\"beta\",\"version\":\"2.0.0\",\"url\":\"{feed.Url}beta.zip\",\"firstParty\":true}}," +
+                $"{{\"id\":\"alpha\",\"version\":\"1.1.0\",\"url\":\"{ctx.Request.Url.GetLeftPart(UriPartial.Authority)}/alpha.zip\",\"firstParty\":true}}," +
+                $"{{\"id\":\"beta\",\"version\":\"2.0.0\",\"url\":\"{ctx.Request.Url.GetLeftPart(UriPartial.Authority)}/beta.zip\",\"firstParty\":true}}," +
                 "{\"id\":\"gamma\",\"version\":\"1.5.0\",\"page\":\"https://example.invalid/gamma\",\"firstParty\":false}]}")),
             "/alpha.zip" => LocalServer.Send(ctx, ModZip("alpha", "1.1.0")),
             "/beta.zip" => LocalServer.Send(ctx, Encoding.UTF8.GetBytes("<html>sign in to continue</html>")),
             _ => LocalServer.Send(ctx, Array.Empty<byte>(), 404),
         });
-        using var _ = feed;
 
         // An update that was cut off between its two moves is put back at the next start.
         string stage = Path.Combine(g.Dir.Path, ".renrimex-update-1");

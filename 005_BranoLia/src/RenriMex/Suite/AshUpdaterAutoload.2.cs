@@ -61,7 +61,7 @@ public partial class AshUpdaterAutoload : Node
             string appId = Slug(Path.GetFileNameWithoutExtension(OS.GetExecutablePath()));
             bool isHub = appId is "hub" or "branolia";
             bool hubLaunch = OS.GetEnvironment("RENRIMEX_HUB_LAUNCH") == "1";
-            var u = new RenriMexUpdater(new UpdaterOptions { AppId = appId, Channel = "stable", FeedBaseUrl = BranoLia.FeedClient.Address(new UpdaterOptions().FeedBaseUrl) },
+            var u = new RenriMexUpdater(new UpdaterOptions { AppId = appId, Channel = "stable", FeedBaseUrl = BranoLia.FeedClient.UpdateFeedBase },
                 msg => GD.Print("[Updater] " + msg));
             // The badge shows for every non-hook start, including dev builds, where an empty
             // version reads "vdev".
