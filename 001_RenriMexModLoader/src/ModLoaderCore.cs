@@ -82,8 +82,10 @@ public static class ModLoaderCore
                 ?? GameTypes.Resolve("Ascent.Entities.ActionAnimType")?.BaseType?.Assembly;
 
             _mods = NativeTwinGuard.Apply(found.Where(m => m.Enabled).ToList());
+            NativeTwinGuard.AfterAdapters(_mods);
+            _mods.RemoveAll(m => NativeTwinGuard.Twins.Any(t => !t.LoaderWins && string.Equals(t.Id, m.Id, StringComparison.OrdinalIgnoreCase)));
             foreach (var m in found.Where(m => m.Enabled && !_mods.Contains(m)))
-                AshLog.Info($"mod '{m.Id}': DISABLED (the copy in the game's Mods folder is newer and runs instead)");
+                AshLog.Info($"mod '{m.Id}': DISABLED (the copy in the game's Mods folder runs instead)");
             foreach (var m in _mods)
             {
                 ModDiagnostics.Record(m.Id).Outcome = "passed";
@@ -108,14 +110,19 @@ public static class ModLoaderCore
             AssetBridge.UseMods(_mods);
             AssetBridge.Install(dir);
 
-            NativeTwinGuard.AfterAdapters(_mods);
             WriteContracts(ModsRoot ?? dir);
             GameCompat.Report();
-            NativeModBench.RunAndReport();
+            var loadMods = GameTypes.Resolve("Ascent.Engine.ModManager") is { } manager ? AccessTools.Method(manager, "LoadMods") : null;
+            if (NativeModBench.Enabled && loadMods != null)   // the bench's in-situ figure exists once the game's LoadMods has returned
+                harmony.Patch(loadMods, postfix: new HarmonyMethod(typeof(ModLoaderCore).GetMethod(nameof(ReportBenchOnce), BindingFlags.Static | BindingFlags.NonPublic), Priority.Last));
+            else NativeModBench.RunAndReport();
             AshLog.Info($"ModLoaderCore: booted — {_mods.Count} mod(s) loaded from {ModsRoot ?? "(no mods root)"}.");
         }
         catch (Exception ex) { AshLog.Error("ModLoaderCore boot failed", ex); }
     }
+
+    private static int _benchReported;
+    private static void ReportBenchOnce() { if (Interlocked.Exchange(ref _benchReported, 1) == 0) NativeModBench.RunAndReport(); }
 
     /// <summary>The mods root the Hub wrote; a wine <c>Z:\</c> path is mapped back when not on Windows.</summary>
     internal static string ReadModsRoot(string file)
@@ -175,11 +182,12 @@ public static class ModLoaderCore
         {
             string manifest = Path.Combine(dir, "mod.json");
             if (!File.Exists(manifest)) continue;
-            var m = ReadManifest(dir, manifest);
+            var m = ReadManifest(dir, manifest, out var declare);
             string id = m.Id ?? Path.GetFileName(dir);
             if (m.ManifestError != null) { Reject(m, id, m.ManifestError); continue; }
             if (blocked != null && blocked.Contains(m.Id)) { Reject(m, id, "revoked by the blocklist"); continue; }
             if (mods.Any(x => string.Equals(x.Id, m.Id, StringComparison.OrdinalIgnoreCase))) { Reject(m, id, "another folder already has this id"); continue; }
+            declare();
             ModSettings.RegisterModName(m.Id, m.Name);
             if (!m.Enabled)
             {
@@ -198,9 +206,10 @@ public static class ModLoaderCore
         AshLog.Warn($"REJECTED mod '{id}': {why}");
     }
 
-    private static ModInfo ReadManifest(string dir, string manifest)
+    private static ModInfo ReadManifest(string dir, string manifest, out Action declare)
     {
         var m = new ModInfo { Dir = dir };
+        declare = null;
         try
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(manifest), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
@@ -216,7 +225,8 @@ public static class ModLoaderCore
             if (r.TryGetProperty("loadOrder", out var lo) && lo.ValueKind == JsonValueKind.Number) m.LoadOrder = (int)lo.GetDouble();
             if (r.TryGetProperty("enabled", out var en)) m.Enabled = en.ValueKind != JsonValueKind.False;
             m.DecsDir = new[] { "Decs", "Dec" }.Select(d => Path.Combine(dir, d)).FirstOrDefault(Directory.Exists);
-            ModCapabilityRegistry.Declare(m.Id, Arr("provides"), Arr("consumes"), Arr("publishes"), Arr("subscribes"));
+            string[] provides = Arr("provides"), consumes = Arr("consumes"), publishes = Arr("publishes"), subscribes = Arr("subscribes");
+            declare = () => ModCapabilityRegistry.Declare(m.Id, provides, consumes, publishes, subscribes);
         }
         catch (Exception ex) { m.ManifestError = "mod.json is not readable JSON (" + ex.Message + ")"; }
         return m;

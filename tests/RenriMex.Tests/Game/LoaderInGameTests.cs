@@ -35,7 +35,8 @@ public sealed class LoaderInGame
         CopyTree(Path.Combine(example, "mod"), Dir["src"]);
         string exported = new AoaModExporter().Export(Dir["src"], "Ironhold", bundle)!;
         CopyTree(exported, Path.Combine(Mods, "Ironhold"));
-        Dir.Write("mods/forgework/mod.json", "{\"id\":\"forgework\",\"version\":\"1.0.0\",\"loadOrder\":10}");
+        Dir.Write("mods/forgework/mod.json", "{\"id\":\"forgework\",\"version\":\"1.0.0\",\"loadOrder\":10,\"consumes\":[\"renrimex.region\"]}");
+        Dir.Write("mods/forgework-copy/mod.json", "{\"id\":\"forgework\",\"consumes\":[]}");
         Dir.Write("mods/forgework/Decs/Work.xml", "<Decs><ActionAnimType decName=\"Forge_Work\"/><AnimTreeDec decName=\"Humanoid\"><Actions><Forge_Work>Humanoid/Hammer</Forge_Work></Actions></AnimTreeDec></Decs>");
         Dir.Write("mods/twin/mod.json", "{\"id\":\"twinmod\",\"version\":\"2.0.0\"}");
         Dir.Write("mods/twin/Decs/Twin.xml", "<Decs><ItemDec decName=\"TwinHub\"/></Decs>");
@@ -138,6 +139,25 @@ public class LoaderInGameTests
         Assert.True(compat.RootElement.GetProperty("compatible").GetBoolean());
         Assert.Equal("entities", compat.RootElement.GetProperty("entityLayerGeneration").GetString());
         Assert.Contains("\"listWriteMs\"", File.ReadAllText(Path.Combine(Game.LoaderBin, "ashloader.modbench.json")));
+    }
+
+    [Fact]
+    public void TheBenchRecordsTheGamesOwnLoadModsOnceItHasRun() =>
+        Assert.Matches("\"inSituLoadModsMs\": [0-9]", File.ReadAllText(Path.Combine(Game.LoaderBin, "ashloader.modbench.json")));
+
+    [Fact]
+    public void ARejectedModsDeclarationsLeaveTheKeptModsInPlace()
+    {
+        Assert.Contains("REJECTED mod 'forgework': another folder already has this id", Game.LogText);
+        Assert.Contains("forgework", ModCapabilityRegistry.ConsumersOf("renrimex.region"));
+    }
+
+    [Fact]
+    public void ATwinThatFallsBackIsDisabledAndNotServed()
+    {
+        Assert.Contains("mod 'twinmod': DISABLED", Game.LogText);
+        Assert.DoesNotContain("mod 'twinmod': passed", Game.LogText);
+        Assert.Contains("Asset bridge installed (contract v5) for 2 mod(s).", Game.LogText);
     }
 
     [Fact]
