@@ -122,7 +122,10 @@ namespace Dec
             {
                 var field = target.GetType().GetField(child.Name.LocalName, BindingFlags.Public | BindingFlags.Instance);
                 if (field == null) { Config.WarningHandler($"{module.Name}: {target.GetType().Name} has no field '{child.Name.LocalName}'"); continue; }
-                var value = Read(module, field.FieldType, child, target, field);
+                object value;
+                try { value = Read(module, field.FieldType, child, target, field); }
+                catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException or ArgumentException)
+                { Config.ErrorHandler($"{module.Name}: {target.GetType().Name}.{field.Name} '{child.Value.Trim()}' is not a {field.FieldType.Name} ({e.Message})"); continue; }
                 if (value != null) field.SetValue(target, value);
             }
         }

@@ -1,7 +1,7 @@
 // Stand-in for the Godot engine (GodotSharp): the resource loader with its registered format
 // loaders (so loads go through them as in the engine), and the glTF document that reads a .glb or
-// .gltf file into a node tree (nodes, meshes with their vertex and normal arrays, materials,
-// skins and animations as data).
+// .gltf file into a node tree (nodes, meshes with their vertex and normal arrays, materials with
+// their factors and maps, skins and animations as data).
 using System.Text;
 using System.Text.Json;
 
@@ -150,7 +150,7 @@ namespace Godot
             var materials = new List<Material>();
             if (r.TryGetProperty("materials", out var mats))
                 foreach (var m in mats.EnumerateArray())
-                    materials.Add(new StandardMaterial3D { ResourceName = m.TryGetProperty("name", out var n) ? n.GetString() : "" });
+                    materials.Add(ReadMaterial(state, m));
             var meshes = new List<ArrayMesh>();
             if (r.TryGetProperty("meshes", out var ms))
                 foreach (var m in ms.EnumerateArray())
@@ -225,6 +225,52 @@ namespace Godot
             return root;
         }
 
+        /// <summary>A glTF material as the engine imports it: the PBR factors and base colour map, the normal map, emission; glTF's defaults where a value is absent.</summary>
+        static StandardMaterial3D ReadMaterial(GltfState st, JsonElement m)
+        {
+            var mat = new StandardMaterial3D { ResourceName = m.TryGetProperty("name", out var n) ? n.GetString() : "" };
+            if (m.TryGetProperty("pbrMetallicRoughness", out var pbr))
+            {
+                if (pbr.TryGetProperty("baseColorFactor", out var c)) mat.AlbedoColor = new Color(c[0].GetSingle(), c[1].GetSingle(), c[2].GetSingle(), c[3].GetSingle());
+                mat.Metallic = pbr.TryGetProperty("metallicFactor", out var metallic) ? metallic.GetSingle() : 1f;
+                if (pbr.TryGetProperty("roughnessFactor", out var roughness)) mat.Roughness = roughness.GetSingle();
+                if (pbr.TryGetProperty("baseColorTexture", out var albedo)) mat.AlbedoTexture = ReadTexture(st, albedo);
+            }
+            if (m.TryGetProperty("normalTexture", out var normal))
+            {
+                mat.NormalEnabled = true;
+                mat.NormalTexture = ReadTexture(st, normal);
+                if (normal.TryGetProperty("scale", out var scale)) mat.NormalScale = scale.GetSingle();
+            }
+            if (m.TryGetProperty("emissiveFactor", out var e))
+            {
+                mat.EmissionEnabled = true;
+                mat.Emission = new Color(e[0].GetSingle(), e[1].GetSingle(), e[2].GetSingle());
+            }
+            return mat;
+        }
+
+        /// <summary>The image behind a texture reference (a buffer view or a URI), read as the engine reads images: its size, blank pixels.</summary>
+        static Texture2D ReadTexture(GltfState st, JsonElement info)
+        {
+            var r = st.Doc.RootElement;
+            var texture = r.GetProperty("textures")[info.GetProperty("index").GetInt32()];
+            if (!texture.TryGetProperty("source", out var source)) return null;
+            var image = r.GetProperty("images")[source.GetInt32()];
+            byte[] bytes;
+            if (image.TryGetProperty("bufferView", out var bvi))
+            {
+                var bv = r.GetProperty("bufferViews")[bvi.GetInt32()];
+                var buffer = BufferBytes(st, bv.TryGetProperty("buffer", out var b) ? b.GetInt32() : 0);
+                int offset = bv.TryGetProperty("byteOffset", out var bo) ? bo.GetInt32() : 0;
+                bytes = buffer.AsSpan(offset, Math.Min(bv.GetProperty("byteLength").GetInt32(), buffer.Length - offset)).ToArray();
+            }
+            else bytes = UriBytes(st, image.GetProperty("uri").GetString());
+            var img = new Image();
+            if (img.LoadPngFromBuffer(bytes) != Error.Ok) img = Image.CreateEmpty(1, 1, false, Image.Format.Rgba8);
+            return ImageTexture.CreateFromImage(img);
+        }
+
         static float[] Floats(GltfState st, int accessor)
         {
             var r = st.Doc.RootElement;
@@ -264,8 +310,11 @@ namespace Godot
         static byte[] BufferBytes(GltfState st, int index)
         {
             var buf = st.Doc.RootElement.GetProperty("buffers")[index];
-            if (!buf.TryGetProperty("uri", out var uri)) return st.Bin ?? Array.Empty<byte>();
-            string u = uri.GetString();
+            return buf.TryGetProperty("uri", out var uri) ? UriBytes(st, uri.GetString()) : st.Bin ?? Array.Empty<byte>();
+        }
+
+        static byte[] UriBytes(GltfState st, string u)
+        {
             int comma = u.IndexOf(',');
             if (u.StartsWith("data:") && comma > 0) return Convert.FromBase64String(u[(comma + 1)..]);
             string p = Path.Combine(st.BaseDir, Uri.UnescapeDataString(u));

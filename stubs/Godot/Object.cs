@@ -1,6 +1,7 @@
 // Stand-in for the Godot engine (GodotSharp): objects, the node tree, the scene tree's main loop
 // (frames, deferred calls, timers, tweens), viewports and windows. Plain: nodes keep their
-// children, properties keep their values, signals are C# events the engine side raises.
+// children, properties keep their values, signals are C# events the engine side raises, and an
+// exception project code lets out is printed as an error and the run goes on.
 using System.Collections.Concurrent;
 using System.Reflection;
 
@@ -49,7 +50,7 @@ namespace Godot
                     var ps = d.Method.GetParameters();
                     var conv = new object[ps.Length];
                     for (int i = 0; i < ps.Length; i++) conv[i] = i < args.Length ? args[i].ConvertTo(ps[i].ParameterType) : null;
-                    foreach (var one in d.GetInvocationList()) one.DynamicInvoke(conv);
+                    foreach (var one in d.GetInvocationList()) SceneTree.Guard(() => one.DynamicInvoke(conv));
                 }
                 return Error.Ok;
             }
@@ -165,15 +166,13 @@ namespace Godot
         void Enter(SceneTree tree)
         {
             _tree = tree;
-            _EnterTree();
-            TreeEntered?.Invoke();
+            SceneTree.Guard(() => { _EnterTree(); TreeEntered?.Invoke(); });
             tree.OnNodeAdded(this);
             foreach (var c in _children.ToList()) if (c._parent == this) c.Enter(tree);
             if (!_readyDone && _tree != null)
             {
                 _readyDone = true;
-                _Ready();
-                Ready?.Invoke();
+                SceneTree.Guard(() => { _Ready(); Ready?.Invoke(); });
             }
         }
 
@@ -345,7 +344,14 @@ namespace Godot
 
         internal static void Defer(Action a, bool late = false) => (late ? LateCalls : DeferredCalls).Enqueue(a);
 
-        internal void OnNodeAdded(Node n) => NodeAdded?.Invoke(n);
+        internal void OnNodeAdded(Node n) => Guard(() => NodeAdded?.Invoke(n));
+
+        /// <summary>Calls project code as the engine does: an exception it lets out is printed as an error and the run goes on.</summary>
+        internal static void Guard(Action call)
+        {
+            try { call(); }
+            catch (Exception e) { GD.PushError(e.ToString()); }
+        }
         internal void AddTween(Tween t) { lock (_tweens) _tweens.Add(t); }
 
         public void Quit(int exitCode = 0) { QuitRequested = true; ExitCode = exitCode; }
@@ -361,15 +367,15 @@ namespace Godot
         internal void Step(double delta)
         {
             FrameCount++;
-            ProcessFrame?.Invoke();
+            Guard(() => ProcessFrame?.Invoke());
             foreach (var n in Root.SelfAndDescendants().ToList())
             {
                 if (n.Freed || !n.IsInsideTree()) continue;
-                n._Process(delta);
-                n.EngineProcess(delta);
+                Guard(() => n._Process(delta));
+                Guard(() => n.EngineProcess(delta));
             }
             foreach (var t in _timers.ToList())
-                if ((t.TimeLeft -= delta) <= 0) { _timers.Remove(t); t.Fire(); }
+                if ((t.TimeLeft -= delta) <= 0) { _timers.Remove(t); Guard(t.Fire); }
             List<Tween> tweens;
             lock (_tweens) tweens = _tweens.ToList();
             foreach (var t in tweens)
@@ -379,8 +385,8 @@ namespace Godot
 
         internal static void FlushDeferred()
         {
-            for (int guard = 0; guard < 10000 && DeferredCalls.TryDequeue(out var a); guard++) a();
-            for (int guard = 0; guard < 10000 && LateCalls.TryDequeue(out var a); guard++) a();
+            for (int guard = 0; guard < 10000 && DeferredCalls.TryDequeue(out var a); guard++) Guard(a);
+            for (int guard = 0; guard < 10000 && LateCalls.TryDequeue(out var a); guard++) Guard(a);
         }
     }
 
@@ -464,7 +470,7 @@ namespace Godot
     {
         readonly Callable _callback;
         internal CallbackTweener(Callable callback) { _callback = callback; }
-        internal override bool Advance(double delta) { _callback.Call(); return false; }
+        internal override bool Advance(double delta) { SceneTree.Guard(() => _callback.Call()); return false; }
     }
 
     public partial class Tween : RefCounted
@@ -511,7 +517,7 @@ namespace Godot
             if (step.Count == 0) _steps.RemoveAt(0);
             if (_steps.Count > 0) return true;
             _killed = true;
-            Finished?.Invoke();
+            SceneTree.Guard(() => Finished?.Invoke());
             return false;
         }
     }

@@ -87,7 +87,7 @@ public sealed class Host
     {
         var b = ButtonsNamed(text).LastOrDefault(x => !x.Disabled);
         if (b == null) return false;
-        b.Click();
+        SceneTree.Guard(() => b.Click());
         return true;
     }
 
@@ -96,7 +96,7 @@ public sealed class Host
     {
         var d = Tree.Root.SelfAndDescendants().OfType<FileDialog>().LastOrDefault(Shown);
         if (d == null) return false;
-        d.Choose(path);
+        SceneTree.Guard(() => d.Choose(path));
         return true;
     }
 
@@ -105,7 +105,7 @@ public sealed class Host
     {
         var w = Tree.Root.SelfAndDescendants().OfType<Window>().LastOrDefault(x => x != Tree.Root && Shown(x));
         if (w == null) return false;
-        w.RequestClose();
+        SceneTree.Guard(w.RequestClose);
         return true;
     }
 

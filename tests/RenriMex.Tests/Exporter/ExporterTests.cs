@@ -70,6 +70,19 @@ public class ExporterTests
     }
 
     [Fact]
+    public void TheModelsMaterialCarriesIntoItsAshmat()
+    {
+        using var dir = new TempDir();
+        string mod = ModFolder(dir);
+        Glb.Triangle(Path.Combine(mod, "models", "rock.glb"), "Red", materialFields: ",\"pbrMetallicRoughness\":{\"baseColorFactor\":[1,0,0,1],\"roughnessFactor\":0.25,\"metallicFactor\":0.5}");
+        string outDir = new AoaModExporter().Export(mod, "Ironhold", ExampleBundle())!;
+        string mat = File.ReadAllText(Path.Combine(outDir, "Assets", "rock.ashmat"));
+        Assert.Contains("\"albedo_color\": [1, 0, 0, 1]", mat);
+        Assert.Contains("\"roughness\": 0.25", mat);
+        Assert.Contains("\"metallic\": 0.5", mat);
+    }
+
+    [Fact]
     public void BrokenReferencesAndUnknownAssetsAreReportedNotThrown()
     {
         using var dir = new TempDir();

@@ -38,6 +38,8 @@ public sealed class LoaderInGame
         Dir.Write("mods/forgework/mod.json", "{\"id\":\"forgework\",\"version\":\"1.0.0\",\"loadOrder\":10,\"consumes\":[\"renrimex.region\"]}");
         Dir.Write("mods/forgework-copy/mod.json", "{\"id\":\"forgework\",\"consumes\":[]}");
         Dir.Write("mods/forgework/Decs/Work.xml", "<Decs><ActionAnimType decName=\"Forge_Work\"/><AnimTreeDec decName=\"Humanoid\"><Actions><Forge_Work>Humanoid/Hammer</Forge_Work></Actions></AnimTreeDec></Decs>");
+        Dir.Write("mods/badpile/mod.json", "{\"id\":\"badpile\"}");
+        Dir.Write("mods/badpile/Decs/Pile.xml", "<Decs><ItemDec decName=\"BadPile\"><MaxStackCount>lots</MaxStackCount></ItemDec></Decs>");
         Dir.Write("mods/twin/mod.json", "{\"id\":\"twinmod\",\"version\":\"2.0.0\"}");
         Dir.Write("mods/twin/Decs/Twin.xml", "<Decs><ItemDec decName=\"TwinHub\"/></Decs>");
         Dir.Write("mods/off/mod.json", "{\"id\":\"core.off\",\"enabled\":false}");
@@ -157,7 +159,15 @@ public class LoaderInGameTests
     {
         Assert.Contains("mod 'twinmod': DISABLED", Game.LogText);
         Assert.DoesNotContain("mod 'twinmod': passed", Game.LogText);
-        Assert.Contains("Asset bridge installed (contract v5) for 2 mod(s).", Game.LogText);
+        Assert.Contains("Asset bridge installed (contract v5) for 3 mod(s).", Game.LogText);
+    }
+
+    [Fact]
+    public void ADecValueThatDoesNotConvertIsReportedAndTheGameGoesOn()
+    {
+        Assert.Equal(0, Game.ExitCode);
+        Assert.Contains("[dec] ERROR: badpile: ItemDec.MaxStackCount 'lots' is not a Int32", Game.LogText);
+        Assert.Contains("crafting at Forge: work animation Forge_Work", Game.Output);
     }
 
     [Fact]

@@ -5,7 +5,7 @@ namespace RenriMex.Tests.Support;
 /// <summary>Writes small binary glTF files: one triangle per mesh, with normals and, optionally, tangents.</summary>
 public static class Glb
 {
-    public static string Triangle(string path, string material = "Body", bool tangents = false, bool skinned = false, bool animated = false)
+    public static string Triangle(string path, string material = "Body", bool tangents = false, bool skinned = false, bool animated = false, string materialFields = "")
     {
         var bin = new MemoryStream();
         void Floats(params float[] f) { foreach (var x in f) bin.Write(BitConverter.GetBytes(x)); }
@@ -33,7 +33,7 @@ public static class Glb
         string nodes = skinned ? "[{\"name\":\"Body\",\"mesh\":0,\"skin\":0},{\"name\":\"Hips\"}]" : "[{\"name\":\"Body\",\"mesh\":0}]";
         string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
                       $"\"nodes\":{nodes},\"meshes\":[{{\"name\":\"Tri\",\"primitives\":[{{\"attributes\":{{{attrs}}},\"material\":0}}]}}]," +
-                      $"\"materials\":[{{\"name\":\"{material}\"}}],\"accessors\":[{string.Join(",", accessors)}],\"bufferViews\":[{string.Join(",", views)}]," +
+                      $"\"materials\":[{{\"name\":\"{material}\"{materialFields}}}],\"accessors\":[{string.Join(",", accessors)}],\"bufferViews\":[{string.Join(",", views)}]," +
                       $"\"buffers\":[{{\"byteLength\":{bin.Length}}}]{skin}{anims}}}";
         var jb = Encoding.UTF8.GetBytes(json);
         int jpad = (4 - jb.Length % 4) % 4, bpad = (int)((4 - bin.Length % 4) % 4);
