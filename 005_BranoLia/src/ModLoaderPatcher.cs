@@ -174,8 +174,8 @@ public static class ModLoaderPatcher
 
         var dll = GameDll(game);
         if (IsPatched(dll)) return State.Enabled;
-        // Enabled before (backup present) but the game updated → the patch is gone.
-        return System.IO.File.Exists(dll + ".ashbak") ? State.NeedsReapply : State.NotEnabled;
+        // Enabled before (backup present, not turned off in the Hub) but the game updated → the patch is gone.
+        return System.IO.File.Exists(dll + ".ashbak") && !System.IO.File.Exists(System.IO.Path.Combine(DataDir(game), DisabledFlagName)) ? State.NeedsReapply : State.NotEnabled;
     }
 
     public static bool IsPatched(string dll)
@@ -607,7 +607,7 @@ public static class ModLoaderPatcher
     {
         var game = FindGameDir();
         if (game is null) { message = "Couldn't find Ascent of Ashes."; return false; }
-        if (System.Diagnostics.Process.GetProcessesByName("aoa").Length > 0) { message = "Close Ascent of Ashes first."; return false; }
+        if (IsGameRunning()) { message = "Close Ascent of Ashes first."; return false; }
 
         var dll = GameDll(game);
         var backup = dll + ".ashbak";

@@ -60,10 +60,10 @@ public sealed class GameLayout : IDisposable
         module.Write(to);
     }
 
-    /// <summary>A process named like the game, as the Hub sees a running Ascent of Ashes.</summary>
-    public Process StartFakeGameProcess()
+    /// <summary>A process named like the game, as the Hub sees a running Ascent of Ashes (natively, or as aoa.exe under wine).</summary>
+    public Process StartFakeGameProcess(string name = "aoa")
     {
-        string aoa = Dir["aoa"];
+        string aoa = Dir[name];
         File.Copy("/bin/sleep", aoa, true);
         File.SetUnixFileMode(aoa, File.GetUnixFileMode(aoa) | UnixFileMode.UserExecute);
         return Process.Start(aoa, "120");
@@ -201,7 +201,7 @@ public class HubWithGameTests
             Assert.Contains("The backup is from an older version of Ascent of Ashes", hubRun.Screen);
             Assert.True(ModLoaderPatcher.IsPatched(g.GameDll));
 
-            using (var aoa = g.StartFakeGameProcess())
+            using (var aoa = g.StartFakeGameProcess("aoa.exe"))
             {
                 File.SetLastWriteTimeUtc(backup, DateTime.UtcNow);
                 hubRun.Press("Disable");
@@ -213,6 +213,7 @@ public class HubWithGameTests
             Assert.Contains("Mod loader removed; the game is back to vanilla.", hubRun.Screen);
             Assert.Equal(File.ReadAllBytes(backup), File.ReadAllBytes(g.GameDll));
             Assert.True(File.Exists(Path.Combine(g.Data, "ashloader.disabled.txt")));
+            Assert.Contains("Not enabled yet", hubRun.Screen);
         }
 
         // A game update while the loader is turned off leaves it off.
@@ -224,7 +225,7 @@ public class HubWithGameTests
         using (var hubRun = g.Hub())
         {
             hubRun.Press("Manage Mods");
-            hubRun.Press("Re-apply");
+            hubRun.Press("Enable mods");
         }
         GameLayout.Restamp(g.GameDll + ".ashbak", g.GameDll, "1.2.0");
         using (var hubRun = g.Hub())
