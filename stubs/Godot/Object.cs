@@ -352,6 +352,7 @@ namespace Godot
             try { call(); }
             catch (Exception e) { GD.PushError(e.ToString()); }
         }
+
         internal void AddTween(Tween t) { lock (_tweens) _tweens.Add(t); }
 
         public void Quit(int exitCode = 0) { QuitRequested = true; ExitCode = exitCode; }
