@@ -131,7 +131,7 @@ public sealed class RenriMexUpdater
 
             // The null-forgiving operator is sound: either _pending was already set, or the
             // implicit check just returned UpdateAvailable, which always sets it.
-            await _mgr.DownloadUpdatesAsync(_pending!, progress).ConfigureAwait(false);
+            await _mgr.DownloadUpdatesAsync(_pending!, progress, cancelToken: ct).ConfigureAwait(false);
             return new UpdateResult
             {
                 Outcome        = UpdateOutcome.Downloaded,
