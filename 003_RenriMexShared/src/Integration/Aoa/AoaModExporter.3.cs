@@ -85,6 +85,7 @@ public sealed partial class AoaModExporter : IModExporter
         // becomes a CraftingStationDec, not a StorageDec.
         var element = hasJobs ? "CraftingStationDec" : kind.Element;
         var parent = hasJobs ? "BaseCraftingStation" : kind.Parent;
+        var start = sb.Length;
 
         sb.Append(parent.Length > 0
             ? $"    <{element} decName=\"{slug}\" parent=\"{parent}\">\n"
@@ -175,6 +176,7 @@ public sealed partial class AoaModExporter : IModExporter
                 {
                     notes.Add($"building '{b.Name}' is a {element} and this exporter has no wall shape for that " +
                         "type, so it was NOT emitted. A wall attachment with no WallShape asks the game for 'Models/Walls/Wall_.glb' during MAP CONSTRUCTION, which does not exist — map generation then dies and no colony can be created. Refusing the building is the mild outcome.");
+                    sb.Length = start;
                     return;
                 }
                 break;
