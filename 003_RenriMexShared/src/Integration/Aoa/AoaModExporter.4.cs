@@ -409,10 +409,11 @@ public sealed partial class AoaModExporter : IModExporter
 
         void Clip(string key, string anim, string fallback)
         {
+            if (string.IsNullOrWhiteSpace(anim)) anim = fallback;
             if (string.IsNullOrWhiteSpace(anim))
             {
                 // An empty animation writes an empty element, so each locomotion key is always
-                // present even when the fallback chain would have supplied a clip.
+                // present even when the fallback chain supplies no clip.
                 sb.Append($"                    <{key} />\n");
                 return;
             }
