@@ -378,11 +378,11 @@ public sealed partial class AoaModExporter : IModExporter
                 // Rebuilt rather than reused: Orders is replaced by the canonical spelling from
                 // GroupOrderClasses, so the emitted class attribute always matches the game's
                 // casing even when the author typed it differently, and Perimeter is floored at
-                // zero. Visit is carried through untouched; at this point it is non-null exactly
+                // zero. Visit is kept only for VisitOrders, so it is non-null exactly
                 // when Orders is VisitOrders.
                 kept.Add(new SpawnGroupDef { Group = g.Group, Orders = matched,
                     PatrolOnFoot = g.PatrolOnFoot, DefendArea = g.DefendArea, Perimeter = Math.Max(0, g.Perimeter),
-                    Visit = g.Visit });
+                    Visit = matched == VisitOrders ? g.Visit : null });
             }
             // Every group in this set was dropped and each already has its own note, so the set
             // goes silently.
