@@ -154,7 +154,7 @@ public static class MeshConvert
 
     public sealed class Options
     {
-        /// <summary>Multiplier applied to every mesh object's scale.</summary>
+        /// <summary>Multiplier applied to the whole model's size.</summary>
         public float Scale = 1f;
         /// <summary>Turn about the up axis, in degrees. Only the in-process converter applies it.</summary>
         public float YawDegrees;
@@ -291,13 +291,11 @@ public static class MeshConvert
             if (process == null) { result.Error = "Blender would not start."; return result; }
 
             Task<string> stderrRead = process.StandardError.ReadToEndAsync();
-            // ReadToEnd only returns once Blender closes stdout, normally when it exits, so the
-            // timeout below measures time after output ends. A process that hangs while holding
-            // stdout open blocks here instead.
-            string stdout = process.StandardOutput.ReadToEnd();
-            // Both streams are drained before waiting: stderr asynchronously, stdout to its end on
-            // this thread. If either pipe is left unread and Blender fills its buffer, Blender
-            // blocks on the write and the wait below only ends at the timeout.
+            // Both reads run asynchronously, so the timeout below measures the whole run and a
+            // process that hangs while holding stdout open is still killed.
+            Task<string> stdoutRead = process.StandardOutput.ReadToEndAsync();
+            // Both streams are drained while waiting. If either pipe is left unread and Blender
+            // fills its buffer, Blender blocks on the write and the wait below only ends at the timeout.
             if (!process.WaitForExit(options.TimeoutSeconds * 1000))
             {
                 // Kill(true) also ends any child processes Blender started. A process that has
@@ -306,6 +304,7 @@ public static class MeshConvert
                 result.Error = $"Blender did not finish within {options.TimeoutSeconds}s.";
                 return result;
             }
+            string stdout = stdoutRead.Result;
             string stderr = stderrRead.Result;
 
             // The summary is parsed before any error is decided, so a refused conversion still
@@ -622,8 +621,10 @@ if not meshes:
     fail('the file contained no mesh objects')
 
 if scale != 1.0:
-    for o in meshes:
-        o.scale = tuple(c * scale for c in o.scale)
+    for o in bpy.data.objects:
+        if o.parent is None:
+            o.location = o.location * scale
+            o.scale = tuple(c * scale for c in o.scale)
     bpy.context.view_layer.update()
 
 tris = 0
