@@ -109,6 +109,7 @@ public static class MeshFootprint
                     }
                 }
 
+                s_walked = new HashSet<int>();
                 int index = 0;
                 foreach (JsonElement node in nodes.EnumerateArray())
                 {
@@ -254,6 +255,10 @@ public static class MeshFootprint
         return found ? (min, max) : null;
     }
 
+    // Nodes already entered during the current measurement on this thread. Each node is walked at most once.
+    [ThreadStatic]
+    private static HashSet<int>? s_walked;
+
     // Depth is bounded, because a crafted file with a cyclic `children` list would otherwise recurse until the stack
     // gave out — and this runs over mod content the player may not have written.
     private static void Walk(
@@ -268,7 +273,7 @@ public static class MeshFootprint
     {
         // The same depth cap also stops a legal but very deep hierarchy past 64 levels.
         // Out-of-range child indices are ignored.
-        if (depth > 64 || index < 0 || index >= nodes.GetArrayLength())
+        if (depth > 64 || index < 0 || index >= nodes.GetArrayLength() || (s_walked != null && !s_walked.Add(index)))
         {
             return;
         }
