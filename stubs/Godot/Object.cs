@@ -11,8 +11,12 @@ namespace Godot
     {
         readonly Dictionary<string, Variant> _meta = new();
         internal bool Freed;
+        static ulong s_lastInstanceId;
+        readonly ulong _instanceId = Interlocked.Increment(ref s_lastInstanceId);
 
         public GodotObject() { }
+
+        public ulong GetInstanceId() => _instanceId;
 
         public static bool IsInstanceValid(GodotObject instance) => instance != null && !instance.Freed;
 

@@ -61,9 +61,9 @@ public static class AshPopOut
         {
             return;
         }
-        // Pop-outs are keyed by app name and title, so two cards with the same title in the same
-        // app share one entry.
-        string key = appName + "::" + title;
+        // Pop-outs are keyed by app name, title and body, so two cards with the same title in the
+        // same app keep separate entries.
+        string key = appName + "::" + title + "::" + body.GetInstanceId();
         btn.Pressed += () =>
         {
             // The same button toggles: an entry for the key means the pane is out and the press

@@ -65,6 +65,9 @@ public class UiTests
     {
         var host = new Host();
         var owner = host.Add(new VBoxContainer());
+        var (twin, twinBody) = AshCard.Make("Preview");
+        owner.AddChild(twin);
+        AshPopOut.Attach(owner, twin, twinBody, "Preview", new Vector2I(400, 300), "Studio");
         var (card, body) = AshCard.Make("Preview");
         owner.AddChild(card);
         var content = new Label { Text = "the preview" };
@@ -76,6 +79,12 @@ public class UiTests
         Assert.Equal("Studio — Preview", win.Title);
         Assert.Same(win, content.GetWindow());
         Assert.Contains("[Button] ↙", host.Screen());
+
+        // A second card with the same title pops out into a window of its own; the first stays out.
+        Assert.True(host.Press("↗"));
+        Assert.Equal(2, owner.GetChildren().OfType<Window>().Count());
+        Assert.Same(win, content.GetWindow());
+        Assert.NotSame(win, twinBody.GetWindow());
 
         Assert.True(host.Press("↙"));
         host.Frames(1);
