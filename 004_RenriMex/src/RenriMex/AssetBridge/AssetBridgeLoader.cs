@@ -821,21 +821,25 @@ public partial class AssetBridgeLoader : ResourceFormatLoader
             _log?.Invoke($"[assets] '{disk}' failed to parse as glTF: {error}");
             return (Variant)(int)error;
         }
-        // The generated scene is packed below but never freed afterwards.
+        // The generated scene is packed below and freed afterwards.
         var root = doc.GenerateScene(state, 30f, false, true);
-        // Tangents matter because the edge hull grows along TANGENT; without them that outline has
-        // nothing to grow along.
-        EnsureTangents(disk, root, FileCarriesTangents(state));
-        ApplyPartMaterials(disk, path, root);
-        var packed = new Godot.PackedScene();
-        error = packed.Pack(root);
-        if (error != Error.Ok)
+        try
         {
-            _log?.Invoke($"[assets] '{disk}' parsed but could not be packed: {error}");
-            return (Variant)(int)error;
+            // Tangents matter because the edge hull grows along TANGENT; without them that outline has
+            // nothing to grow along.
+            EnsureTangents(disk, root, FileCarriesTangents(state));
+            ApplyPartMaterials(disk, path, root);
+            var packed = new Godot.PackedScene();
+            error = packed.Pack(root);
+            if (error != Error.Ok)
+            {
+                _log?.Invoke($"[assets] '{disk}' parsed but could not be packed: {error}");
+                return (Variant)(int)error;
+            }
+            if (_describeScenes) Describe(disk, packed);
+            return packed;
         }
-        if (_describeScenes) Describe(disk, packed);
-        return packed;
+        finally { root?.Free(); }
     }
 
     /// <summary>
