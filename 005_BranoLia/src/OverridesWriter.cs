@@ -120,9 +120,13 @@ internal static class OverridesWriter
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // Both IOException and UnauthorizedAccessException are retried. Once the budget is
-                // spent either one is reported as a held lock. For example, a 1000 ms budget with
-                // 30 ms steps makes about 33 tries.
-                if (sw.ElapsedMilliseconds >= budgetMs) throw new LockHeldException();
+                // spent only a sharing IOException is reported as a held lock; a denial or missing
+                // folder is rethrown. For example, a 1000 ms budget with 30 ms steps makes about 33 tries.
+                if (sw.ElapsedMilliseconds >= budgetMs)
+                {
+                    if (e is IOException and not DirectoryNotFoundException) throw new LockHeldException();
+                    throw;
+                }
                 Thread.Sleep(LockStepMs);
             }
         }
