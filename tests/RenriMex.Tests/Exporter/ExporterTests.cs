@@ -83,6 +83,20 @@ public class ExporterTests
     }
 
     [Fact]
+    public void ABlankLocomotionClipTakesItsFallbackAndOnlyVisitOrdersCarryAVisit()
+    {
+        using var dir = new TempDir();
+        var bundle = ExampleBundle();
+        bundle.AnimTrees.Add(new DefinitionBundle.AnimTreeDef { Name = "Strider", Idle = "Stand", WalkForward = "Walk" });
+        bundle.SpawnTables.Add(new DefinitionBundle.SpawnTableDef { Name = "Raid", Sets = { new() { Groups = { new() { Group = "RaidersLow", Visit = new() } } } } });
+        string outDir = new AoaModExporter().Export(ModFolder(dir), "Ironhold", bundle)!;
+        Assert.Contains("<Forward>Walk</Forward>", File.ReadAllText(Path.Combine(outDir, "Decs", "AnimationTrees.xml")));
+        string spawns = File.ReadAllText(Path.Combine(outDir, "Decs", "SpawnTables.xml"));
+        Assert.Contains("<Orders class=\"GroupOrders_DefendArea\">", spawns);
+        Assert.DoesNotContain("<MoveToArea>", spawns);
+    }
+
+    [Fact]
     public void BrokenReferencesAndUnknownAssetsAreReportedNotThrown()
     {
         using var dir = new TempDir();
