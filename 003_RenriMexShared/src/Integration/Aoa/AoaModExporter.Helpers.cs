@@ -8,7 +8,7 @@ namespace RenriMex.Shared.Integration.Aoa;
 
 public sealed partial class AoaModExporter
 {
-    // The state the .8 helpers share with the Emit method that calls them, passed by ref.
+    // The state the helpers in AoaModExporter.TablesAndWriters.cs share with the Emit method that calls them, passed by ref.
     private struct AnimTreeScope { public DefinitionBundle.AnimTreeDef tree; public List<string> notes; public StringBuilder sb; public List<double> anySteps; public int animKeys; }
     private struct CraftableScope { public DefinitionBundle bundle; }
     private struct IngredientScope { public DefinitionBundle bundle; }
