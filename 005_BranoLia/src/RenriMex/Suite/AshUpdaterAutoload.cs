@@ -10,7 +10,7 @@ namespace RenriMex.Suite
     public partial class AshUpdaterAutoload : Node
     {
         /// <summary>
-        /// On Linux, _Ready (AshUpdaterAutoload.2.cs) only calls this: the autoload only logs,
+        /// On Linux, _Ready (AshUpdaterAutoload.Velopack.cs) only calls this: the autoload only logs,
         /// starting no update check.
         /// </summary>
         private void LinuxReady()
