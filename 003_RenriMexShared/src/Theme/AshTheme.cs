@@ -132,7 +132,7 @@ public static partial class AshTheme
         return sb;
     }
     /// <summary>Column frame inside the bottom menu strip (one per menu).</summary>
-    public static StyleBoxFlat DockColumnBox() => Box(AshPalette.SurfaceRaised, 8, AshPalette.BorderSubtle, 1, 0, 0);
+    public static StyleBoxFlat DockColumnBox() => Box(AshPalette.SurfaceRaised, RadiusM, AshPalette.BorderSubtle, 1, 0, 0);
     /// <summary>Column header / item bar; the active one carries an accent bar on its left edge.</summary>
     public static StyleBoxFlat DockColumnHeaderBox(bool active)
     {
@@ -141,13 +141,13 @@ public static partial class AshTheme
             StyleBoxFlat s = new() { BgColor = AshPalette.SurfaceRaised };
             // Only the left border has width, so BorderColor draws only the accent bar. This box
             // is built by hand because Box sets all four borders.
-            s.SetCornerRadiusAll(8); s.BorderWidthLeft = 3; s.BorderColor = AshPalette.Accent;
+            s.SetCornerRadiusAll(RadiusM); s.BorderWidthLeft = 3; s.BorderColor = AshPalette.Accent;
             s.ContentMarginLeft = 10; s.ContentMarginRight = 10; s.ContentMarginTop = 6; s.ContentMarginBottom = 6;
             return s;
         }
         // Inactive headers keep the 10/6 padding used by the active one, so the label does not
         // shift when the state changes.
-        return Box(AshPalette.SurfaceDark, 8, AshPalette.BorderSubtle, 1, 10, 6);
+        return Box(AshPalette.SurfaceDark, RadiusM, AshPalette.BorderSubtle, 1, 10, 6);
     }
 
     /// <summary>Card frame: raised surface, hairline border and one shadow value.</summary>
@@ -231,7 +231,7 @@ public static partial class AshTheme
         StyleBoxFlat normal = PrimaryBox(AshPalette.Accent, AshPalette.AccentHover);
         StyleBoxFlat hover = PrimaryBox(AshPalette.AccentHover, Colors.White);
         // Pressed: deeper fill, no glow ring.
-        StyleBoxFlat pressed = Box(AshPalette.AccentRedDark, 6, AshPalette.Accent, 1, 18, 2);
+        StyleBoxFlat pressed = Box(AshPalette.AccentRedDark, RadiusS, AshPalette.Accent, 1, 18, 2);
         StyleBoxFlat focus = PrimaryBox(AshPalette.Accent, Colors.White);
         button.AddThemeStyleboxOverride("normal", normal);
         button.AddThemeStyleboxOverride("hover", hover);
@@ -244,7 +244,7 @@ public static partial class AshTheme
 
     private static StyleBoxFlat PrimaryBox(Color bg, Color border)
     {
-        StyleBoxFlat sb = Box(bg, 6, border, 1, 18, 2);
+        StyleBoxFlat sb = Box(bg, RadiusS, border, 1, 18, 2);
         Color c = AshPalette.Accent;
         // The glow uses the accent colour whatever fill or border is passed in. A zero offset
         // makes it an even ring, not a drop shadow.
@@ -295,10 +295,10 @@ public static partial class AshTheme
         StyleBoxFlat normal = new()
         {
             BgColor = AshPalette.SurfaceDark,
-            CornerRadiusTopLeft = 6,
-            CornerRadiusTopRight = 6,
-            CornerRadiusBottomLeft = 6,
-            CornerRadiusBottomRight = 6,
+            CornerRadiusTopLeft = RadiusS,
+            CornerRadiusTopRight = RadiusS,
+            CornerRadiusBottomLeft = RadiusS,
+            CornerRadiusBottomRight = RadiusS,
             BorderWidthLeft = 1, BorderWidthTop = 1, BorderWidthRight = 1, BorderWidthBottom = 1,
             BorderColor = AshPalette.BorderSubtle
         };
