@@ -105,7 +105,7 @@ public static class ModSaveData
     /// watcher polls the game's save flag every 100 ms (up to
     /// <see cref="SaveWatchLimit"/>) and only then promotes the sidecar, provided
     /// the save file shows it was written. A newer save supersedes the watcher,
-    /// which then discards its pending file.</para>
+    /// which then leaves the shared pending file to the newer save.</para>
     /// </summary>
     public static void WriteSidecar(string saveFilePath)
     {
@@ -166,12 +166,9 @@ public static class ModSaveData
                 await Task.Delay(100).ConfigureAwait(false);
             // A newer WriteSidecar bumped the generation while this watcher waited. Both writes
             // use the same pending path, so the newer write owns the file and this watcher must
-            // not promote it.
+            // neither promote nor delete it.
             if (generation != Volatile.Read(ref _saveGeneration))
-            {
-                TryDelete(pending);
                 return;
-            }
             Promote(saveFilePath, pending, sidecar, count, startedUtc, assumeSucceeded: false);
         });
     }

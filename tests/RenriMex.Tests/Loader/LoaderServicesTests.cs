@@ -77,6 +77,23 @@ public class LoaderServicesTests
         Assert.Equal(("{\"coins\":5}", 3), (mine.Data, mine.Version));
         ModSaveData.DispatchPending();                          // nothing staged: nothing dispatched twice
         Assert.Equal(2, loads.Count);
+
+        // Two saves of the same file while the game is still writing: the older watcher gives up
+        // first and must leave the shared pending file to the newer save.
+        int coins = 6;
+        ModSaveData.Register("mod.saves", "mod.saves", 3, () => "coins " + coins++, loads.Add);
+        var probe = ModSaveData.SavingProbe;
+        ModSaveData.SavingProbe = () => true;
+        ModSaveData.SaveWatchLimit = TimeSpan.FromMilliseconds(600);
+        try
+        {
+            ModSaveData.WriteSidecar(save);
+            Thread.Sleep(300);
+            ModSaveData.WriteSidecar(save);
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(sidecar + ModSaveData.PendingSuffix), 5000));
+            Assert.Contains("coins 7", File.ReadAllText(sidecar));
+        }
+        finally { ModSaveData.SavingProbe = probe; ModSaveData.SaveWatchLimit = TimeSpan.FromMinutes(10); }
         ModSaveData.Reset();
     }
 
