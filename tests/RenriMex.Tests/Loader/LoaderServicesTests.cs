@@ -82,7 +82,7 @@ public class LoaderServicesTests
         // first and must leave the shared pending file to the newer save.
         int coins = 6;
         ModSaveData.Register("mod.saves", "mod.saves", 3, () => "coins " + coins++, loads.Add);
-        var probe = ModSaveData.SavingProbe;
+        var (probe, watchLimit) = (ModSaveData.SavingProbe, ModSaveData.SaveWatchLimit);
         ModSaveData.SavingProbe = () => true;
         ModSaveData.SaveWatchLimit = TimeSpan.FromMilliseconds(600);
         try
@@ -93,7 +93,7 @@ public class LoaderServicesTests
             Assert.True(SpinWait.SpinUntil(() => !File.Exists(sidecar + ModSaveData.PendingSuffix), 5000));
             Assert.Contains("coins 7", File.ReadAllText(sidecar));
         }
-        finally { ModSaveData.SavingProbe = probe; ModSaveData.SaveWatchLimit = TimeSpan.FromMinutes(10); }
+        finally { ModSaveData.SavingProbe = probe; ModSaveData.SaveWatchLimit = watchLimit; }
         ModSaveData.Reset();
     }
 
